@@ -1,0 +1,25 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace CRM.Talvino.Web.ViewModels
+{
+    /// <summary>
+    /// Sign-in form; both fields must be non-empty before credentials are checked.
+    /// </summary>
+    public class LoginViewModel
+    {
+        [Required(ErrorMessage = "Ingrese el usuario.")]
+        [Display(Name = "Usuario")]
+        public string UserName { get; set; }
+
+        [Required(ErrorMessage = "Ingrese la contraseña.")]
+        [DataType(DataType.Password)]
+        [Display(Name = "Contraseña")]
+        public string Password { get; set; }
+
+        /// <summary>
+        /// Persistence choice for the session only; it carries no credentials.
+        /// </summary>
+        [Display(Name = "Recordarme")]
+        public bool Recordarme { get; set; }
+    }
+}
