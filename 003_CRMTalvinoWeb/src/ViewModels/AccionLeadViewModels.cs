@@ -113,4 +113,15 @@ namespace CRM.Talvino.Web.ViewModels
         [StringLength(1000)]
         public string Comentario { get; set; }
     }
+
+    /// <summary>
+    /// Confirms a WhatsApp message sent outside the system; Destinatario is shown only.
+    /// </summary>
+    public class RegistrarWhatsAppViewModel : AccionLeadViewModel
+    {
+        public string Destinatario { get; set; }
+
+        [StringLength(1000)]
+        public string Comentario { get; set; }
+    }
 }

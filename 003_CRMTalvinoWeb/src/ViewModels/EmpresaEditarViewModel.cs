@@ -189,4 +189,24 @@ namespace CRM.Talvino.Web.ViewModels
         public bool PermiteLimitesPersonalizados { get; set; }
         public bool Activo { get; set; }
     }
+
+    /// <summary>
+    /// Usuario de la empresa en su página de detalle; Roles son los nombres separados por coma.
+    /// </summary>
+    public class EmpresaUsuarioViewModel
+    {
+        public int UsuarioId { get; set; }
+
+        public string UserName { get; set; }
+
+        public string NombreCompleto { get; set; }
+
+        public string Email { get; set; }
+
+        public string Roles { get; set; }
+
+        public bool Activo { get; set; }
+
+        public bool EsPrincipal { get; set; }
+    }
 }

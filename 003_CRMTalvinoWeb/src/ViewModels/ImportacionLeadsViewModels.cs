@@ -50,4 +50,32 @@ namespace CRM.Talvino.Web.ViewModels
         /// </summary>
         public IList<FilaImportacionLeadViewModel> Filas { get; set; }
     }
+
+    /// <summary>
+    /// Una fila del archivo ya validada; Motivo vacío significa que se puede importar.
+    /// </summary>
+    public class FilaImportacionLeadViewModel
+    {
+        public int NumeroFila { get; set; }
+        public string NombreEmpresa { get; set; }
+        public string Rubro { get; set; }
+        public string Ciudad { get; set; }
+        public string Departamento { get; set; }
+        public string Pais { get; set; }
+        public string Direccion { get; set; }
+        public string Telefono { get; set; }
+        public string WhatsApp { get; set; }
+        public string Email { get; set; }
+        public string SitioWeb { get; set; }
+        public string Facebook { get; set; }
+        public string Instagram { get; set; }
+        public string LinkedIn { get; set; }
+        public string Fuente { get; set; }
+        public string Prioridad { get; set; }
+        public int EstadoLeadId { get; set; }
+        public string Estado { get; set; }
+        public string Observaciones { get; set; }
+        public string Motivo { get; set; }
+        public bool Importable { get; set; }
+    }
 }

@@ -22,4 +22,23 @@ namespace CRM.Talvino.Web.ViewModels
         [Display(Name = "Recordarme")]
         public bool Recordarme { get; set; }
     }
+
+    public class CambiarPasswordViewModel
+    {
+        [Required]
+        [DataType(DataType.Password)]
+        [Display(Name = "Contraseña actual")]
+        public string PasswordActual { get; set; }
+
+        [Required]
+        [DataType(DataType.Password)]
+        [Display(Name = "Nueva contraseña")]
+        public string NuevaPassword { get; set; }
+
+        [Required]
+        [DataType(DataType.Password)]
+        [Display(Name = "Confirmar contraseña")]
+        [Compare("NuevaPassword", ErrorMessage = "Las contraseñas no coinciden.")]
+        public string ConfirmarPassword { get; set; }
+    }
 }

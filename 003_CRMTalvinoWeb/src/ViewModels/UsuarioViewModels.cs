@@ -159,4 +159,75 @@ namespace CRM.Talvino.Web.ViewModels
 
         public bool Seleccionado { get; set; }
     }
+
+    public class OpcionRolViewModel
+    {
+        public int RolId { get; set; }
+
+        public string Nombre { get; set; }
+
+        public string Descripcion { get; set; }
+
+        public bool Seleccionado { get; set; }
+    }
+
+    /// <summary>
+    /// Fila del listado de usuarios de la empresa activa; Roles son los nombres separados por coma.
+    /// </summary>
+    public class UsuarioListaViewModel
+    {
+        public int UsuarioId { get; set; }
+
+        public string UserName { get; set; }
+
+        public string NombreCompleto { get; set; }
+
+        public string Email { get; set; }
+
+        public string Telefono { get; set; }
+
+        public string Roles { get; set; }
+
+        public bool Activo { get; set; }
+
+        public bool DebeCambiarPassword { get; set; }
+
+        public DateTime? UltimoLogin { get; set; }
+
+        public int IntentosFallidos { get; set; }
+
+        public DateTime? BloqueadoHasta { get; set; }
+
+        public bool EstaBloqueado { get; set; }
+    }
+
+    public class RolListaViewModel
+    {
+        public int RolId { get; set; }
+
+        public string Nombre { get; set; }
+
+        public string Descripcion { get; set; }
+
+        public bool Activo { get; set; }
+
+        public int Usuarios { get; set; }
+
+        public int Permisos { get; set; }
+    }
+
+    public class RolEditarViewModel
+    {
+        public int RolId { get; set; }
+
+        [Required]
+        [StringLength(100)]
+        public string Nombre { get; set; }
+
+        [StringLength(250)]
+        [Display(Name = "Descripción")]
+        public string Descripcion { get; set; }
+
+        public bool Activo { get; set; }
+    }
 }
