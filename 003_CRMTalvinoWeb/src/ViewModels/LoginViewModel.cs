@@ -25,17 +25,17 @@ namespace CRM.Talvino.Web.ViewModels
 
     public class CambiarPasswordViewModel
     {
-        [Required]
+        [Required(ErrorMessage = "Ingrese la contraseña actual.")]
         [DataType(DataType.Password)]
         [Display(Name = "Contraseña actual")]
         public string PasswordActual { get; set; }
 
-        [Required]
+        [Required(ErrorMessage = "Ingrese la nueva contraseña.")]
         [DataType(DataType.Password)]
         [Display(Name = "Nueva contraseña")]
         public string NuevaPassword { get; set; }
 
-        [Required]
+        [Required(ErrorMessage = "Confirme la nueva contraseña.")]
         [DataType(DataType.Password)]
         [Display(Name = "Confirmar contraseña")]
         [Compare("NuevaPassword", ErrorMessage = "Las contraseñas no coinciden.")]
