@@ -4,6 +4,10 @@
 # App_Data/Esquema.sql cuando no existe.
 #   SITIO        raíz del sitio (por defecto 003_CRMTalvinoWeb)
 #   PUERTO       puerto HTTP (8080)      PUERTO_FCGI  puerto FastCGI interno (9080)
+# También arranca los sustitutos locales de stubs/: la WhatsApp Cloud API en PUERTO_WHATSAPP (9101,
+# token WHATSAPP_TOKEN, por defecto token-local-whatsapp; Web.config apunta a ese puerto con
+# WhatsAppCloudApi:GraphBaseUrl) y los proveedores de IA en PUERTO_IA (9102; la "URL base" de la
+# integración de IA de la empresa se configura como http://127.0.0.1:9102).
 set -euo pipefail
 raiz=$(cd "$(dirname "$0")" && pwd)
 sitio=$(cd "${SITIO:-$raiz/003_CRMTalvinoWeb}" && pwd)
@@ -47,6 +51,8 @@ http {
 CONF
 
 trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$run"' EXIT INT TERM
+python3 "$raiz/stubs/whatsapp_cloud_api.py" --puerto "${PUERTO_WHATSAPP:-9101}" --token "${WHATSAPP_TOKEN:-token-local-whatsapp}" &
+python3 "$raiz/stubs/ia_proveedores.py" --puerto "${PUERTO_IA:-9102}" &
 LD_LIBRARY_PATH="$sitio/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
     fastcgi-mono-server4 /applications=/:"$sitio"/ /socket=tcp:127.0.0.1:"$puerto_fcgi" &
 nginx -c "$run/nginx.conf" &

@@ -25,7 +25,15 @@ namespace CRM.Talvino.Tests
         private readonly Process _proceso;
         private readonly string _raiz;
 
+        public const string TokenWhatsApp = "token-prueba-whatsapp";
+
         public string UrlBase { get; }
+
+        /// <summary>The WhatsApp Cloud API stand-in (stubs/whatsapp_cloud_api.py).</summary>
+        public string UrlWhatsApp { get; }
+
+        /// <summary>The AI providers stand-in (stubs/ia_proveedores.py): the "URL base" of an AI integration.</summary>
+        public string UrlIA { get; }
         public string RutaBase { get; }
 
         public SitioFixture()
@@ -38,7 +46,10 @@ namespace CRM.Talvino.Tests
                 CopiarCarpeta(Path.Combine(origen, carpeta), Path.Combine(_raiz, carpeta));
             }
 
-            File.Copy(Path.Combine(origen, "Web.config"), Path.Combine(_raiz, "Web.config"));
+            int puertoWhatsApp = PuertoLibre.Obtener();
+            UrlWhatsApp = "http://127.0.0.1:" + puertoWhatsApp + "/";
+            UrlIA = "http://127.0.0.1:" + PuertoLibre.Obtener();
+            File.WriteAllText(Path.Combine(_raiz, "Web.config"), File.ReadAllText(Path.Combine(origen, "Web.config")).Replace("http://127.0.0.1:9101/", UrlWhatsApp));
             File.Copy(Path.Combine(origen, "Global.asax"), Path.Combine(_raiz, "Global.asax"));
             File.Delete(Path.Combine(_raiz, "App_Data", "CRM_Talvino.db"));
             RutaBase = Path.Combine(_raiz, "App_Data", "CRM_Talvino.db");
@@ -50,6 +61,9 @@ namespace CRM.Talvino.Tests
             inicio.EnvironmentVariables["PUERTO"] = puerto.ToString();
             inicio.EnvironmentVariables["PUERTO_FCGI"] = PuertoLibre.Obtener().ToString();
             inicio.EnvironmentVariables["SIN_COMPILAR"] = "1";
+            inicio.EnvironmentVariables["PUERTO_WHATSAPP"] = puertoWhatsApp.ToString();
+            inicio.EnvironmentVariables["PUERTO_IA"] = new Uri(UrlIA).Port.ToString();
+            inicio.EnvironmentVariables["WHATSAPP_TOKEN"] = TokenWhatsApp;
             _proceso = Process.Start(inicio);
 
             // The first request compiles the application and can take a while under Mono.

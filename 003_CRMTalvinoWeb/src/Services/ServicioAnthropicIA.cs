@@ -10,10 +10,12 @@ namespace CRM.Talvino.Web.Services
     /// </summary>
     internal sealed class ServicioAnthropicIA : ServicioProveedorIA
     {
-        private const string Endpoint = "https://api.anthropic.com/v1/messages";
+        private readonly string _endpoint;
 
-        public ServicioAnthropicIA(string apiKey, string modelo, int timeoutSegundos)
-            : base(apiKey, modelo, timeoutSegundos, "Anthropic Claude") { }
+        public ServicioAnthropicIA(string apiKey, string modelo, int timeoutSegundos, string urlBase)
+            : base(apiKey, modelo, timeoutSegundos, "Anthropic Claude") {
+            _endpoint = UrlBaseODefecto(urlBase, "https://api.anthropic.com") + "/v1/messages";
+        }
 
         protected override PeticionIA CrearPeticionPrueba() {
             return Crear(InstruccionPrueba, null, 16);
@@ -31,7 +33,7 @@ namespace CRM.Talvino.Web.Services
                 { "messages", new[] { new { role = "user", content = entrada } } }
             };
             if (sistema != null) payload["system"] = sistema;
-            return new PeticionIA { Url = Endpoint, Payload = payload };
+            return new PeticionIA { Url = _endpoint, Payload = payload };
         }
 
         protected override void ConfigurarCliente(HttpClient cliente) {

@@ -11,8 +11,12 @@ namespace CRM.Talvino.Web.Services
     /// </summary>
     internal sealed class ServicioGeminiIA : ServicioProveedorIA
     {
-        public ServicioGeminiIA(string apiKey, string modelo, int timeoutSegundos)
-            : base(apiKey, modelo, timeoutSegundos, "Google Gemini") { }
+        private readonly string _urlBase;
+
+        public ServicioGeminiIA(string apiKey, string modelo, int timeoutSegundos, string urlBase)
+            : base(apiKey, modelo, timeoutSegundos, "Google Gemini") {
+            _urlBase = UrlBaseODefecto(urlBase, "https://generativelanguage.googleapis.com");
+        }
 
         protected override PeticionIA CrearPeticionPrueba() {
             return Crear(InstruccionPrueba, null);
@@ -30,7 +34,7 @@ namespace CRM.Talvino.Web.Services
             };
             if (sistema != null) payload["systemInstruction"] = new { parts = new[] { new { text = sistema } } };
             return new PeticionIA {
-                Url = "https://generativelanguage.googleapis.com/v1beta/models/" + Uri.EscapeDataString(Modelo ?? string.Empty) + ":generateContent",
+                Url = _urlBase + "/v1beta/models/" + Uri.EscapeDataString(Modelo ?? string.Empty) + ":generateContent",
                 Payload = payload
             };
         }

@@ -179,10 +179,10 @@ namespace CRM.Talvino.Web.Services
                 return new ServicioManualIA("No hay una clave API disponible para " + CatalogoProveedoresIA.NombreVisible(proveedor) + ". Continúe de forma manual.");
 
             if (string.Equals(proveedor, CatalogoProveedoresIA.Anthropic, StringComparison.OrdinalIgnoreCase))
-                return new ServicioAnthropicIA(clave, configuracion.Modelo, configuracion.TimeoutSegundos);
+                return new ServicioAnthropicIA(clave, configuracion.Modelo, configuracion.TimeoutSegundos, configuracion.EndpointApi);
 
             if (string.Equals(proveedor, CatalogoProveedoresIA.Gemini, StringComparison.OrdinalIgnoreCase))
-                return new ServicioGeminiIA(clave, configuracion.Modelo, configuracion.TimeoutSegundos);
+                return new ServicioGeminiIA(clave, configuracion.Modelo, configuracion.TimeoutSegundos, configuracion.EndpointApi);
 
             if (string.Equals(proveedor, CatalogoProveedoresIA.OpenAICompatible, StringComparison.OrdinalIgnoreCase))
             {
@@ -211,7 +211,7 @@ namespace CRM.Talvino.Web.Services
             }
 
             // Reaching here means the provider is OpenAI, the only remaining valid value.
-            return new ServicioOpenAI(clave, configuracion.Modelo, configuracion.TimeoutSegundos);
+            return new ServicioOpenAI(clave, configuracion.Modelo, configuracion.TimeoutSegundos, configuracion.EndpointApi);
         }
 
         public static bool TieneCredencial(ConfiguracionIA configuracion)

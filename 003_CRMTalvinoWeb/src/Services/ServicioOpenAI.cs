@@ -9,10 +9,12 @@ namespace CRM.Talvino.Web.Services
     /// </summary>
     internal sealed class ServicioOpenAI : ServicioProveedorIA
     {
-        private const string Endpoint = "https://api.openai.com/v1/chat/completions";
+        private readonly string _endpoint;
 
-        public ServicioOpenAI(string apiKey, string modelo, int timeoutSegundos)
-            : base(apiKey, modelo, timeoutSegundos, "OpenAI") { }
+        public ServicioOpenAI(string apiKey, string modelo, int timeoutSegundos, string urlBase)
+            : base(apiKey, modelo, timeoutSegundos, "OpenAI") {
+            _endpoint = UrlBaseODefecto(urlBase, "https://api.openai.com") + "/v1/chat/completions";
+        }
 
         protected override PeticionIA CrearPeticionPrueba() {
             return Crear(InstruccionPrueba, null);
@@ -28,7 +30,7 @@ namespace CRM.Talvino.Web.Services
             var mensajes = sistema == null
                 ? new[] { new { role = "user", content = entrada } }
                 : new[] { new { role = "system", content = sistema }, new { role = "user", content = entrada } };
-            return new PeticionIA { Url = Endpoint, Payload = new { model = Modelo, messages = mensajes } };
+            return new PeticionIA { Url = _endpoint, Payload = new { model = Modelo, messages = mensajes } };
         }
 
         protected override void ConfigurarCliente(HttpClient cliente) {

@@ -199,6 +199,15 @@ namespace CRM.Talvino.Web.Services
             catch (ArgumentException) { return null; }
         }
 
+        /// <summary>
+        /// The configured "URL base" (EndpointApi) when set, without a trailing slash; otherwise the
+        /// provider's public address.
+        /// </summary>
+        protected static string UrlBaseODefecto(string urlBase, string publica)
+        {
+            return string.IsNullOrWhiteSpace(urlBase) ? publica : urlBase.Trim().TrimEnd('/');
+        }
+
         protected static object Obtener(IDictionary<string, object> diccionario, string clave)
         {
             object valor;

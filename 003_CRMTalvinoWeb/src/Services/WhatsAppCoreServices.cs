@@ -104,7 +104,9 @@ namespace CRM.Talvino.Web.Services
             if (message.Length > 3000)
                 throw new ArgumentException("El mensaje no puede superar 3000 caracteres.", nameof(message));
 
-            var uri = "https://graph.facebook.com/" + LimpiarRuta(configuracion.ApiVersion) + "/" + configuracion.PhoneNumberId + "/messages";
+            // WhatsAppCloudApi:GraphBaseUrl en Web.config cambia el host; por defecto es el público.
+            var baseGraph = System.Configuration.ConfigurationManager.AppSettings["WhatsAppCloudApi:GraphBaseUrl"] ?? "https://graph.facebook.com/";
+            var uri = baseGraph.TrimEnd('/') + "/" + LimpiarRuta(configuracion.ApiVersion) + "/" + configuracion.PhoneNumberId + "/messages";
             var cuerpo = new
             {
                 messaging_product = "whatsapp",
