@@ -31,7 +31,7 @@ static void last_rows_affected(sqlite3_context *ctx, int argc, sqlite3_value **a
 
 /* charindex(needle, haystack[, start]): 1-based character position of needle
  * in haystack from the 1-based start, 0 when absent, NULL when an argument is
- * NULL. Case-sensitive, counting UTF-8 characters, like the vendor's function. */
+ * NULL. Case-sensitive, counting UTF-8 characters. */
 static void charindex(sqlite3_context *ctx, int argc, sqlite3_value **argv)
 {
     if (sqlite3_value_type(argv[0]) == SQLITE_NULL || sqlite3_value_type(argv[1]) == SQLITE_NULL) {
