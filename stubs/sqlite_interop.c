@@ -7,7 +7,8 @@
  * Only the *_interop / interop_* entry points are defined here. The plain
  * sqlite3_* entry points that the managed code also calls are found in
  * libsqlite3, which this library links against. Every connection opened here
- * gets the SQL function last_rows_affected(), used by the EF6 provider.
+ * gets the SQL functions last_rows_affected() and charindex(), used by the EF6
+ * provider (charindex for string Contains/IndexOf).
  *
  * Build: gcc -shared -fPIC -O2 -o libSQLite.Interop.so stubs/sqlite_interop.c -lsqlite3
  * Use:   Mono dllmap of "SQLite.Interop.dll" to the built .so in
@@ -28,8 +29,28 @@ static void last_rows_affected(sqlite3_context *ctx, int argc, sqlite3_value **a
     sqlite3_result_int(ctx, sqlite3_changes(sqlite3_context_db_handle(ctx)));
 }
 
+/* charindex(needle, haystack [, start]): 1-based character position of needle
+ * in haystack at or after start, 0 when absent, NULL when either is NULL.
+ * Case-sensitive, like the vendor interop's extension function. */
+static void charindex(sqlite3_context *ctx, int argc, sqlite3_value **argv)
+{
+    const char *aguja = (const char *)sqlite3_value_text(argv[0]);
+    const char *pajar = (const char *)sqlite3_value_text(argv[1]);
+    if (!aguja || !pajar) { sqlite3_result_null(ctx); return; }
+    int inicio = argc == 3 ? sqlite3_value_int(argv[2]) : 1;
+    if (inicio < 1) inicio = 1;
+    size_t largo = strlen(aguja);
+    int posicion = 1;
+    for (const char *p = pajar; ; posicion++) {
+        if (posicion >= inicio && strncmp(p, aguja, largo) == 0) { sqlite3_result_int(ctx, posicion); return; }
+        if (!*p) break;
+        do p++; while ((*p & 0xC0) == 0x80);   /* next UTF-8 character */
+    }
+    sqlite3_result_int(ctx, 0);
+}
+
 /* extFuncs (the managed side's "extension functions" switch) is not used:
- * the only extra function provided, last_rows_affected, is always added. */
+ * the extra functions last_rows_affected and charindex are always added. */
 API int sqlite3_open_interop(const char *name, const char *vfs, int flags,
                              int extFuncs, sqlite3 **pdb)
 {
@@ -40,8 +61,13 @@ API int sqlite3_open_interop(const char *name, const char *vfs, int flags,
         *pdb = NULL;
         return rc;
     }
-    return sqlite3_create_function(*pdb, "last_rows_affected", 0, SQLITE_UTF8,
-                                   NULL, last_rows_affected, NULL, NULL);
+    rc = sqlite3_create_function(*pdb, "last_rows_affected", 0, SQLITE_UTF8,
+                                 NULL, last_rows_affected, NULL, NULL);
+    if (rc == SQLITE_OK)
+        rc = sqlite3_create_function(*pdb, "charindex", 2, SQLITE_UTF8, NULL, charindex, NULL, NULL);
+    if (rc == SQLITE_OK)
+        rc = sqlite3_create_function(*pdb, "charindex", 3, SQLITE_UTF8, NULL, charindex, NULL, NULL);
+    return rc;
 }
 
 API int sqlite3_close_interop(sqlite3 *db) { return sqlite3_close_v2(db); }
