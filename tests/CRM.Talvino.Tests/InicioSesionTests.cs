@@ -28,7 +28,7 @@ namespace CRM.Talvino.Tests
         public void Login_ConLaContrasenaCorrectaLlegaAlInicio_YCampoVacioSeRechaza()
         {
             string nombre = Unico("vendedor");
-            _sitio.CrearUsuario(nombre, "Clave1234", "Administrador", 1);
+            _sitio.CrearUsuario(nombre, "Clave1234", "Administrador", _sitio.CrearEmpresa(Unico("Empresa ")));
 
             var vacio = _sitio.NuevoNavegador().IniciarSesion(nombre, "");
             Assert.Contains("Ingrese la contraseña.", vacio.Html);
@@ -43,7 +43,7 @@ namespace CRM.Talvino.Tests
         public void Login_QuintoFalloBloqueaQuinceMinutos_YUsuarioInexistenteRecibeElMismoMensaje()
         {
             string nombre = Unico("bloqueo");
-            _sitio.CrearUsuario(nombre, "Clave1234", "Comercial", 1);
+            _sitio.CrearUsuario(nombre, "Clave1234", "Comercial", _sitio.CrearEmpresa(Unico("Empresa ")));
             var navegador = _sitio.NuevoNavegador();
 
             for (int i = 1; i <= 4; i++)
@@ -65,7 +65,7 @@ namespace CRM.Talvino.Tests
         public void CambioObligatorio_RechazaContrasenaSinNumero_YLuegoEntra()
         {
             string nombre = Unico("nuevo");
-            int usuarioId = _sitio.CrearUsuario(nombre, "Inicial123", "Administrador", 1);
+            int usuarioId = _sitio.CrearUsuario(nombre, "Inicial123", "Administrador", _sitio.CrearEmpresa(Unico("Empresa ")));
             _sitio.Sql("UPDATE Usuarios SET DebeCambiarPassword = 1 WHERE UsuarioId = @id", ("@id", usuarioId));
             var navegador = _sitio.NuevoNavegador();
 
@@ -86,7 +86,7 @@ namespace CRM.Talvino.Tests
         public void CambiarPassword_PideLaActualCorrecta_YLaNuevaSirveParaEntrar()
         {
             string nombre = Unico("propio");
-            _sitio.CrearUsuario(nombre, "Actual123", "Administrador", 1);
+            _sitio.CrearUsuario(nombre, "Actual123", "Administrador", _sitio.CrearEmpresa(Unico("Empresa ")));
             var navegador = _sitio.NuevoNavegador();
             navegador.IniciarSesion(nombre, "Actual123");
 
@@ -111,7 +111,7 @@ namespace CRM.Talvino.Tests
         public void PermisoFaltante_MuestraAccesoDenegadoCon403()
         {
             string nombre = Unico("comercial");
-            _sitio.CrearUsuario(nombre, "Clave1234", "Comercial", 1);
+            _sitio.CrearUsuario(nombre, "Clave1234", "Comercial", _sitio.CrearEmpresa(Unico("Empresa ")));
             var navegador = _sitio.NuevoNavegador();
             navegador.IniciarSesion(nombre, "Clave1234");
 
@@ -130,7 +130,7 @@ namespace CRM.Talvino.Tests
             int segunda = _sitio.CrearEmpresa(Unico("Segunda "));
             int ajena = _sitio.CrearEmpresa(Unico("Ajena "));
             string nombre = Unico("dos");
-            _sitio.CrearUsuario(nombre, "Clave1234", "Administrador", 1, segunda);
+            _sitio.CrearUsuario(nombre, "Clave1234", "Administrador", _sitio.CrearEmpresa(Unico("Primera ")), segunda);
             var navegador = _sitio.NuevoNavegador();
             navegador.IniciarSesion(nombre, "Clave1234");
 
