@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Reflection;
 using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -37,7 +36,7 @@ namespace CRM.Talvino.Tests
         {
             var (navegador, _, _) = Preparar();
 
-            var respuesta = await Cliente(navegador).GetAsync("ImportacionLeads/DescargarPlantilla");
+            var respuesta = await navegador.Cliente.GetAsync("ImportacionLeads/DescargarPlantilla");
             byte[] bytes = await respuesta.Content.ReadAsByteArrayAsync();
 
             Assert.Equal(HttpStatusCode.OK, respuesta.StatusCode);
@@ -201,12 +200,6 @@ namespace CRM.Talvino.Tests
                 ("@e", empresa), ("@p", producto), ("@n", nombre), ("@ahora", DateTime.Now));
         }
 
-        /// <summary>The browser's own HttpClient, so multipart posts and downloads share its cookies.</summary>
-        private static HttpClient Cliente(Navegador navegador)
-        {
-            return (HttpClient)typeof(Navegador).GetField("_cliente", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(navegador);
-        }
-
         /// <summary>Posts the upload form as multipart/form-data with the token of the Index page.</summary>
         private static Respuesta Subir(Navegador navegador, int productoId, int? campanaId, byte[] archivo, string nombreArchivo = "leads.xlsx")
         {
@@ -221,14 +214,14 @@ namespace CRM.Talvino.Tests
             Campo(new StringContent(productoId.ToString()), "ProductoId");
             Campo(new StringContent(campanaId?.ToString() ?? ""), "CampanaId");
             Campo(new ByteArrayContent(archivo), "Archivo", nombreArchivo);
-            return new Respuesta(Cliente(navegador).PostAsync("ImportacionLeads/Previsualizar", contenido).Result);
+            return new Respuesta(navegador.Cliente.PostAsync("ImportacionLeads/Previsualizar", contenido).Result);
         }
 
         /// <summary>Posts a token-only form of the preview page; follows the redirect only when asked.</summary>
         private static Respuesta Enviar(Navegador navegador, string accion, Respuesta pagina, bool seguir = false)
         {
             var campos = new FormUrlEncodedContent(new Dictionary<string, string> { ["__RequestVerificationToken"] = pagina.Token() });
-            var respuesta = new Respuesta(Cliente(navegador).PostAsync(accion, campos).Result);
+            var respuesta = new Respuesta(navegador.Cliente.PostAsync(accion, campos).Result);
             return seguir && respuesta.Redireccion != null ? navegador.Abrir(respuesta.Redireccion) : respuesta;
         }
 

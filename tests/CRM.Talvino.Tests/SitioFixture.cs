@@ -191,6 +191,12 @@ namespace CRM.Talvino.Tests
             };
         }
 
+        /// <summary>The underlying client, for requests the helpers below do not build (multipart, downloads).</summary>
+        public HttpClient Cliente
+        {
+            get { return _cliente; }
+        }
+
         public Respuesta Get(string ruta)
         {
             return new Respuesta(_cliente.GetAsync(ruta).Result);
