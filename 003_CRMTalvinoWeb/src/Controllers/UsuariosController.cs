@@ -619,15 +619,6 @@ namespace CRM.Talvino.Web.Controllers
             {
                 ModelState.AddModelError("RolesSeleccionados", "La selección de roles no es válida.");
             }
-
-            if (model.Activo)
-            {
-                var validacionLimite = new SaaSLimiteService(_db).PuedeCrearUsuario(empresaId);
-                if (!validacionLimite.Permitido)
-                {
-                    ModelState.AddModelError(string.Empty, validacionLimite.Mensaje);
-                }
-            }
         }
 
         private UsuarioRolesViewModel CrearModeloRoles(Usuario usuario, int empresaId, int[] seleccionados = null)
