@@ -7,8 +7,9 @@ namespace CRM.Talvino.Web.Security
 {
     /// <summary>
     /// Resuelve los permisos del usuario en la empresa activa: roles activos del usuario en esa
-    /// empresa, sus concesiones activas y los permisos activos, comparados por Codigo
-    /// ("Modulo.Accion"). El rol SuperAdministrador vale en cualquier empresa.
+    /// empresa (solo mientras su acceso a ella esté activo), sus concesiones activas y los permisos
+    /// activos, comparados por Codigo ("Modulo.Accion"). El rol SuperAdministrador vale en
+    /// cualquier empresa.
     /// </summary>
     public static class PermisosUsuario
     {
@@ -35,9 +36,10 @@ namespace CRM.Talvino.Web.Security
         public static HashSet<string> ObtenerCodigos(CrmDbContext db, int usuarioId, int? empresaId)
         {
             bool superAdministrador = TenantContext.EsSuperAdministrador(db, usuarioId);
+            bool accesoActivo = db.UsuariosEmpresas.Any(ue => ue.UsuarioId == usuarioId && ue.EmpresaId == empresaId && ue.Activo);
             var rolesIds = db.UsuariosEmpresasRoles
                 .Where(uer => uer.UsuarioId == usuarioId && uer.Activo && uer.Rol.Activo
-                    && (uer.EmpresaId == empresaId || (superAdministrador && uer.Rol.Nombre == "SuperAdministrador")))
+                    && ((accesoActivo && uer.EmpresaId == empresaId) || (superAdministrador && uer.Rol.Nombre == "SuperAdministrador")))
                 .Select(uer => uer.RolId);
 
             return new HashSet<string>(db.RolesPermisos
