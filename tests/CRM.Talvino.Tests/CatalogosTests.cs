@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Data.Entity;
-using System.Data.Entity.Core.Common;
 using System.Data.SQLite;
-using System.Data.SQLite.EF6;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Script.Serialization;
@@ -232,14 +228,6 @@ namespace CRM.Talvino.Tests
         /// </summary>
         public class PlantillaServicios
         {
-            private static readonly string RutaBase;
-
-            /// <summary>The database is ready before the first test creates a context.</summary>
-            static PlantillaServicios()
-            {
-                RutaBase = CrearBase();
-            }
-
             private readonly PlantillaRenderService _render = new PlantillaRenderService();
 
             [Fact]
@@ -372,64 +360,7 @@ namespace CRM.Talvino.Tests
 
             private static int Insertar(string sql, params (string, object)[] parametros)
             {
-                using (var conexion = new SQLiteConnection("Data Source=" + RutaBase))
-                using (var comando = new SQLiteCommand(sql + "; SELECT last_insert_rowid();", conexion))
-                {
-                    conexion.Open();
-                    comando.Parameters.AddWithValue("@ahora", DateTime.Now);
-                    foreach (var (nombre, valor) in parametros)
-                    {
-                        comando.Parameters.AddWithValue(nombre, valor ?? DBNull.Value);
-                    }
-
-                    return Convert.ToInt32(comando.ExecuteScalar());
-                }
-            }
-
-            /// <summary>
-            /// Creates the database anew in the test output folder from the schema script and points
-            /// CrmDbContext ("name=CRM_Talvino") at it: the test process has no config file, so the
-            /// connection string is added at run time and the SQLite provider is registered in code.
-            /// </summary>
-            private static string CrearBase()
-            {
-                string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-                string ruta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CRM_Plantillas_Pruebas.db");
-                File.Delete(ruta);
-                using (var conexion = new SQLiteConnection("Data Source=" + ruta))
-                using (var comando = new SQLiteCommand(File.ReadAllText(Path.Combine(repo, "003_CRMTalvinoWeb", "App_Data", "Esquema.sql")), conexion))
-                {
-                    conexion.Open();
-                    comando.ExecuteNonQuery();
-                }
-
-                var cadenas = ConfigurationManager.ConnectionStrings;
-                foreach (var campo in typeof(ConfigurationElementCollection).GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Concat(typeof(ConfigurationElement).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-                    .Where(c => c.FieldType == typeof(bool) && c.Name.IndexOf("readonly", StringComparison.OrdinalIgnoreCase) >= 0))
-                {
-                    campo.SetValue(cadenas, false);
-                }
-
-                cadenas.Add(new ConnectionStringSettings("CRM_Talvino", "Data Source=" + ruta + ";Foreign Keys=True;BinaryGUID=False", "System.Data.SQLite.EF6"));
-                DbConfiguration.SetConfiguration(new ConfiguracionSqlite());
-                return ruta;
-            }
-
-            private sealed class ConfiguracionSqlite : DbConfiguration
-            {
-                public ConfiguracionSqlite()
-                {
-                    // Read as EF reads the provider named in Web.config: SQLiteProviderFactory.GetService
-                    // calls a method the SQLite 1.0.111 assembly in use does not have.
-                    var tipo = typeof(SQLiteProviderFactory).Assembly.GetType("System.Data.SQLite.EF6.SQLiteProviderServices");
-                    const BindingFlags estatico = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-                    var servicios = (DbProviderServices)(tipo.GetField("Instance", estatico)?.GetValue(null) ?? tipo.GetProperty("Instance", estatico).GetValue(null));
-                    SetProviderFactory("System.Data.SQLite", SQLiteFactory.Instance);
-                    SetProviderFactory("System.Data.SQLite.EF6", SQLiteProviderFactory.Instance);
-                    SetProviderServices("System.Data.SQLite", servicios);
-                    SetProviderServices("System.Data.SQLite.EF6", servicios);
-                }
+                return BaseLocal.Insertar(sql, parametros);
             }
         }
     }

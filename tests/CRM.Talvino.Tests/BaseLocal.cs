@@ -1,0 +1,49 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+
+namespace CRM.Talvino.Tests
+{
+    /// <summary>
+    /// The database of App.config's CRM_Talvino connection (the tests' output folder), created once
+    /// per run from the site's schema script, for tests that use the services without the site.
+    /// </summary>
+    internal static class BaseLocal
+    {
+        private static readonly Lazy<string> _ruta = new Lazy<string>(() =>
+        {
+            string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+            string ruta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CRM_Pruebas.db");
+            File.Delete(ruta);
+            Ejecutar(ruta, File.ReadAllText(Path.Combine(repo, "003_CRMTalvinoWeb", "App_Data", "Esquema.sql")));
+            return ruta;
+        });
+
+        public static string Ruta
+        {
+            get { return _ruta.Value; }
+        }
+
+        /// <summary>Runs sql with named parameters (and @ahora) and returns last_insert_rowid().</summary>
+        public static int Insertar(string sql, params (string, object)[] parametros)
+        {
+            return Convert.ToInt32(Ejecutar(Ruta, sql + "; SELECT last_insert_rowid();", parametros));
+        }
+
+        private static object Ejecutar(string ruta, string sql, params (string, object)[] parametros)
+        {
+            using (var conexion = new SQLiteConnection("Data Source=" + ruta))
+            using (var comando = new SQLiteCommand(sql, conexion))
+            {
+                conexion.Open();
+                comando.Parameters.AddWithValue("@ahora", DateTime.Now);
+                foreach (var (nombre, valor) in parametros)
+                {
+                    comando.Parameters.AddWithValue(nombre, valor ?? DBNull.Value);
+                }
+
+                return comando.ExecuteScalar();
+            }
+        }
+    }
+}
