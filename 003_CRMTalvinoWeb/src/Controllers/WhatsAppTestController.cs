@@ -52,7 +52,7 @@ namespace CRM.Talvino.Web.Controllers
         // POST — procesa el envío y muestra la respuesta de Meta
         [HttpPost]
         [ValidateAntiForgeryToken]
-        public ActionResult Index(WhatsAppTestViewModel model)
+        public async Task<ActionResult> Index(WhatsAppTestViewModel model)
         {
             if (!_service.IsConfigured(EmpresaIdActual))
             {
@@ -80,10 +80,9 @@ namespace CRM.Talvino.Web.Controllers
             try
             {
                 // The message is sent with the current company's account, not one chosen by the
-                // form. Waited for here: Mono's System.Web has no ASP.NET synchronization context,
-                // so after an await the view would render without HttpContext.Current.
-                model.MetaResponse = _service.SendTextMessageAsync(
-                    EmpresaIdActual, model.To, model.Message).GetAwaiter().GetResult();
+                // form.
+                model.MetaResponse = await _service.SendTextMessageAsync(
+                    EmpresaIdActual, model.To, model.Message);
                 model.ResponseReceived = true;
             }
             catch (Exception ex) when (
