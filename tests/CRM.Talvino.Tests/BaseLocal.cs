@@ -1,6 +1,7 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Web.Util;
 
 namespace CRM.Talvino.Tests
 {
@@ -12,6 +13,9 @@ namespace CRM.Talvino.Tests
     {
         private static readonly Lazy<string> _ruta = new Lazy<string>(() =>
         {
+            // Under Mono the default encoder of HttpUtility (used by WhatsAppLinkService) reads the
+            // web configuration, which replaces App.config for the rest of the process.
+            HttpEncoder.Current = new HttpEncoder();
             string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             string ruta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CRM_Pruebas.db");
             File.Delete(ruta);

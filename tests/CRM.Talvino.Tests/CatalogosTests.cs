@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Data.SQLite;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Web;
 using System.Web.Script.Serialization;
 using CRM.Talvino.Core.Models;
 using CRM.Talvino.Infrastructure;
@@ -130,8 +130,10 @@ namespace CRM.Talvino.Tests
             Assert.Equal(texto, Preview(navegador, leadId, general)["texto"]);
 
             var abrir = navegador.Get("Mensajes/AbrirWhatsApp?leadId=" + leadId + "&plantillaId=" + general + "&origen=Tareas");
+            // Decoded with WebUtility: HttpUtility under Mono loads the web configuration system,
+            // and the in-process tests then lose App.config.
             Assert.StartsWith("https://wa.me/595981123456?text=", abrir.Redireccion);
-            Assert.Equal(texto, HttpUtility.ParseQueryString(new Uri(abrir.Redireccion).Query)["text"]);
+            Assert.Equal(texto, WebUtility.UrlDecode(abrir.Redireccion.Substring(abrir.Redireccion.IndexOf("?text=") + 6)));
 
             string token = Regex.Match(usar.Html, "name=\"TokenOperacion\" value=\"([^\"]+)\"").Groups[1].Value;
             var registrado = navegador.EnviarFormulario("Mensajes/RegistrarEnviado", new Dictionary<string, string>

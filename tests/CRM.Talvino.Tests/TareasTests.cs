@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Web;
+using System.Net;
 using CRM.Talvino.Web.Controllers;
 using CRM.Talvino.Web.Services;
 using CRM.Talvino.Web.ViewModels;
@@ -86,7 +86,9 @@ namespace CRM.Talvino.Tests
             CrearPlantilla(empresa, producto, "Segunda plantilla");
 
             Assert.Contains("href=\"/Tareas/AbrirWhatsApp/" + lead + "\" target=\"_blank\"", navegador.Abrir("Tareas/Index").Html);
-            Assert.Equal("https://wa.me/595981123456?text=" + HttpUtility.UrlEncode("Hola Ferretería Sol"), navegador.Get("Tareas/AbrirWhatsApp/" + lead).Redireccion);
+            string enlace = navegador.Get("Tareas/AbrirWhatsApp/" + lead).Redireccion;
+            Assert.StartsWith("https://wa.me/595981123456?text=", enlace);
+            Assert.Equal("Hola Ferretería Sol", WebUtility.UrlDecode(enlace.Substring(enlace.IndexOf("?text=") + 6)));
             Assert.Contains("El lead no tiene un número de WhatsApp o teléfono válido para Paraguay.", navegador.Abrir("Tareas/AbrirWhatsApp/" + invalido).Html);
         }
 
