@@ -37,10 +37,13 @@ namespace CRM.Talvino.Web.Security
         {
             bool superAdministrador = TenantContext.EsSuperAdministrador(db, usuarioId);
             bool accesoActivo = db.UsuariosEmpresas.Any(ue => ue.UsuarioId == usuarioId && ue.EmpresaId == empresaId && ue.Activo);
-            var rolesIds = db.UsuariosEmpresasRoles
-                .Where(uer => uer.UsuarioId == usuarioId && uer.Activo && uer.Rol.Activo
-                    && ((accesoActivo && uer.EmpresaId == empresaId) || (superAdministrador && uer.Rol.Nombre == "SuperAdministrador")))
-                .Select(uer => uer.RolId);
+            // A super administrator (by either link table, as EsSuperAdministrador decides) gets that
+            // role's grants in every company.
+            var rolesIds = db.Roles
+                .Where(r => r.Activo
+                    && ((superAdministrador && r.Nombre == "SuperAdministrador")
+                        || (accesoActivo && r.UsuariosEmpresas.Any(uer => uer.UsuarioId == usuarioId && uer.EmpresaId == empresaId && uer.Activo))))
+                .Select(r => r.RolId);
 
             return new HashSet<string>(db.RolesPermisos
                 .Where(rp => rp.Activo && rp.Permiso.Activo && rolesIds.Contains(rp.RolId))
