@@ -166,10 +166,7 @@ namespace CRM.Talvino.Tests
         }
 
         /// <summary>
-        /// WhatsAppCloudApiService's own rules, called directly without the site. Outside the "Sitio"
-        /// collection, so they run before its tests: under Mono an in-process HttpUtility call (one
-        /// is made in TareasTests) switches ConfigurationManager to the web configuration and hides
-        /// App.config's master key and connection string from later in-process tests.
+        /// WhatsAppCloudApiService's own rules, called directly without the site.
         /// </summary>
         public class Servicio
         {
