@@ -28,6 +28,17 @@ namespace CRM.Talvino.Tests
             get { return _ruta.Value; }
         }
 
+        /// <summary>A company of this database on a plan of its own that includes WhatsApp (and AI when asked).</summary>
+        public static int CrearEmpresaConPlan(string nombre, bool ia = false)
+        {
+            int plan = Insertar(
+                "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
+                "VALUES (@codigo, @codigo, 'Incluido', @ia, 1, 0, 0, 9, 0, 1, @ahora)", ("@codigo", "PLAN" + Guid.NewGuid().ToString("N").Substring(0, 8)), ("@ia", ia));
+            return Insertar(
+                "INSERT INTO Empresas (NombreComercial, EstadoSaaS, PlanSaaSId, PermiteAutoservicio, RequiereVerificacion, IAEnabled, WhatsAppEnabled, Activo, FechaCreacion) " +
+                "VALUES (@nombre, 'Activa', @plan, 0, 0, @ia, 1, 1, @ahora)", ("@nombre", nombre), ("@plan", plan), ("@ia", ia));
+        }
+
         /// <summary>Runs sql with named parameters (and @ahora) and returns last_insert_rowid().</summary>
         public static int Insertar(string sql, params (string, object)[] parametros)
         {

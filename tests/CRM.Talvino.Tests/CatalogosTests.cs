@@ -107,11 +107,7 @@ namespace CRM.Talvino.Tests
         public void UsarPlantilla_VistaPrevia_AbrirWhatsApp_YRegistrarEnviado()
         {
             // Opening wa.me and registering need a plan with WhatsApp; company 1 is on FREE.
-            int empresaId = _sitio.CrearEmpresa(Unico("Empresa "));
-            _sitio.Sql(
-                "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
-                "VALUES (@codigo, 'Con WhatsApp', 'Link', 0, 1, 0, 0, 9, 0, 1, @ahora); UPDATE Empresas SET PlanSaaSId = last_insert_rowid(), WhatsAppEnabled = 1 WHERE EmpresaId = @empresa;",
-                ("@codigo", Unico("WA")), ("@ahora", DateTime.Now), ("@empresa", empresaId));
+            int empresaId = _sitio.DarPlanConWhatsApp(_sitio.CrearEmpresa(Unico("Empresa ")));
             string usuario = Unico("vendedor");
             _sitio.CrearUsuario(usuario, "Clave1234", "Administrador", empresaId);
             int productoId = _sitio.CrearProducto(empresaId, "Rollos");

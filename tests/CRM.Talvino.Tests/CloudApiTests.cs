@@ -120,12 +120,7 @@ namespace CRM.Talvino.Tests
         private Escena Escenario(string token = SitioFixture.TokenWhatsApp)
         {
             var d = new Escena { Nombre = Unico("Cloud "), Numero = "5959" + new Random().Next(10000000, 99999999) };
-            d.Empresa = _sitio.CrearEmpresa(d.Nombre);
-            _sitio.Sql(
-                "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
-                "VALUES (@codigo, @codigo, 'CloudApi', 0, 1, 0, 0, 9, 0, 1, @ahora); " +
-                "UPDATE Empresas SET PlanSaaSId = last_insert_rowid(), PlanCodigo = @codigo, WhatsAppEnabled = 1 WHERE EmpresaId = @e;",
-                ("@codigo", Unico("PLAN")), ("@ahora", DateTime.Now), ("@e", d.Empresa));
+            d.Empresa = _sitio.DarPlanConWhatsApp(_sitio.CrearEmpresa(d.Nombre));
             string usuario = Unico("cloud");
             _sitio.CrearUsuario(usuario, "Clave1234", "Administrador", d.Empresa);
             d.Navegador = _sitio.NuevoNavegador();
@@ -217,12 +212,7 @@ namespace CRM.Talvino.Tests
             /// <summary>A company of the local database on a plan with WhatsApp and a complete, active integration.</summary>
             private static int EmpresaLocalConfigurada()
             {
-                int plan = BaseLocal.Insertar(
-                    "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
-                    "VALUES (@codigo, @codigo, 'CloudApi', 0, 1, 0, 0, 9, 0, 1, @ahora)", ("@codigo", Unico("PLAN")));
-                int empresa = BaseLocal.Insertar(
-                    "INSERT INTO Empresas (NombreComercial, EstadoSaaS, PlanSaaSId, PermiteAutoservicio, RequiereVerificacion, IAEnabled, WhatsAppEnabled, Activo, FechaCreacion) " +
-                    "VALUES (@nombre, 'Activa', @plan, 0, 0, 0, 1, 1, @ahora)", ("@nombre", Unico("Cloud local ")), ("@plan", plan));
+                int empresa = BaseLocal.CrearEmpresaConPlan(Unico("Cloud local "));
                 using (var db = new CrmDbContext())
                 {
                     var servicio = new EmpresaIntegracionService(db, new SecretEncryptionService());

@@ -214,12 +214,7 @@ namespace CRM.Talvino.Tests
         public void Integraciones_ResuelveLaActivaPrincipalYRespetaElPlan()
         {
             // In process, on the tests' own database (BaseLocal): a company whose plan includes both.
-            int plan = BaseLocal.Insertar(
-                "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
-                "VALUES (@codigo, @codigo, 'CloudApi', 1, 1, 0, 0, 9, 0, 1, @ahora)", ("@codigo", Unico("PLAN")));
-            int empresa = BaseLocal.Insertar(
-                "INSERT INTO Empresas (NombreComercial, EstadoSaaS, PlanSaaSId, PermiteAutoservicio, RequiereVerificacion, IAEnabled, WhatsAppEnabled, Activo, FechaCreacion) " +
-                "VALUES (@nombre, 'Activa', @plan, 0, 0, 1, 1, 1, @ahora)", ("@nombre", Unico("Integraciones ")), ("@plan", plan));
+            int empresa = BaseLocal.CrearEmpresaConPlan(Unico("Integraciones "), ia: true);
             using (var db = new CrmDbContext())
             {
                 var servicio = new EmpresaIntegracionService(db, new SecretEncryptionService());
@@ -307,13 +302,7 @@ namespace CRM.Talvino.Tests
         /// <summary>A company on a new plan that includes WhatsApp and AI, with both switched on.</summary>
         private int EmpresaConIntegraciones()
         {
-            int empresa = _sitio.CrearEmpresa(Unico("Configuracion "));
-            _sitio.Sql(
-                "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
-                "VALUES (@codigo, @codigo, @modo, 1, 1, 0, 0, 9, 0, 1, @ahora); " +
-                "UPDATE Empresas SET PlanSaaSId = last_insert_rowid(), PlanCodigo = @codigo, WhatsAppEnabled = 1, IAEnabled = 1 WHERE EmpresaId = @e;",
-                ("@codigo", Unico("PLAN")), ("@modo", "CloudApi"), ("@ahora", DateTime.Now), ("@e", empresa));
-            return empresa;
+            return _sitio.DarPlanConWhatsApp(_sitio.CrearEmpresa(Unico("Configuracion ")), ia: true);
         }
 
         private Navegador Usuario(int empresa, string rol = "Administrador")

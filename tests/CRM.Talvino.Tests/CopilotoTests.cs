@@ -238,12 +238,7 @@ namespace CRM.Talvino.Tests
         /// <summary>Puts the company on a new plan that includes WhatsApp and AI, with both switched on.</summary>
         private int PlanConIA(int empresa)
         {
-            _sitio.Sql(
-                "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
-                "VALUES (@codigo, @codigo, 'CloudApi', 1, 1, 0, 0, 9, 0, 1, @ahora); " +
-                "UPDATE Empresas SET PlanSaaSId = last_insert_rowid(), PlanCodigo = @codigo, WhatsAppEnabled = 1, IAEnabled = 1 WHERE EmpresaId = @e;",
-                ("@codigo", Unico("PLAN")), ("@ahora", DateTime.Now), ("@e", empresa));
-            return empresa;
+            return _sitio.DarPlanConWhatsApp(empresa, ia: true);
         }
 
         private (Navegador, int) Usuario(int empresa)

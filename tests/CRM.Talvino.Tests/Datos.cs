@@ -35,6 +35,21 @@ namespace CRM.Talvino.Tests
             return usuarioId;
         }
 
+        /// <summary>
+        /// Puts the company on a new plan of its own that includes WhatsApp (and AI when asked), with
+        /// the company's switches on; company plans created by CrearEmpresa (FREE) include neither.
+        /// </summary>
+        public static int DarPlanConWhatsApp(this SitioFixture sitio, int empresaId, bool ia = false)
+        {
+            string codigo = "PLAN" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            sitio.Sql(
+                "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
+                "VALUES (@codigo, @codigo, 'Incluido', @ia, 1, 0, 0, 9, 0, 1, @ahora); " +
+                "UPDATE Empresas SET PlanSaaSId = last_insert_rowid(), PlanCodigo = @codigo, WhatsAppEnabled = 1, IAEnabled = @ia WHERE EmpresaId = @empresa;",
+                ("@codigo", codigo), ("@ia", ia), ("@ahora", DateTime.Now), ("@empresa", empresaId));
+            return empresaId;
+        }
+
         public static int CrearProducto(this SitioFixture sitio, int empresaId, string nombre)
         {
             return (int)sitio.SqlEntero(

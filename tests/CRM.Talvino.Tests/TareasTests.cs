@@ -247,11 +247,7 @@ namespace CRM.Talvino.Tests
             int empresa = _sitio.CrearEmpresa(Unico("Tareas "));
             if (conWhatsApp)
             {
-                _sitio.Sql(
-                    "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
-                    "VALUES (@codigo, 'Con WhatsApp', 'Incluido', 0, 1, 0, 0, 99, 0, 1, @ahora); " +
-                    "UPDATE Empresas SET PlanSaaSId = last_insert_rowid(), WhatsAppEnabled = 1 WHERE EmpresaId = @empresa;",
-                    ("@codigo", Unico("WA")), ("@ahora", DateTime.Now), ("@empresa", empresa));
+                _sitio.DarPlanConWhatsApp(empresa);
             }
 
             int producto = _sitio.CrearProducto(empresa, "Rollos");
