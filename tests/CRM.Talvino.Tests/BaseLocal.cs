@@ -33,7 +33,7 @@ namespace CRM.Talvino.Tests
         {
             int plan = Insertar(
                 "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
-                "VALUES (@codigo, @codigo, 'Incluido', @ia, 1, 0, 0, 9, 0, 1, @ahora)", ("@codigo", "PLAN" + Guid.NewGuid().ToString("N").Substring(0, 8)), ("@ia", ia));
+                "VALUES (@codigo, @codigo, 'Incluido', @ia, 1, 0, 0, 9, 0, 1, @ahora)", ("@codigo", Datos.Unico("PLAN")), ("@ia", ia));
             return Insertar(
                 "INSERT INTO Empresas (NombreComercial, EstadoSaaS, PlanSaaSId, PermiteAutoservicio, RequiereVerificacion, IAEnabled, WhatsAppEnabled, Activo, FechaCreacion) " +
                 "VALUES (@nombre, 'Activa', @plan, 0, 0, @ia, 1, 1, @ahora)", ("@nombre", nombre), ("@plan", plan), ("@ia", ia));

@@ -12,6 +12,7 @@ using CRM.Talvino.Infrastructure;
 using CRM.Talvino.Web.Services;
 using CRM.Talvino.Web.ViewModels;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -27,11 +28,6 @@ namespace CRM.Talvino.Tests
         public CatalogosTests(SitioFixture sitio)
         {
             _sitio = sitio;
-        }
-
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using CRM.Talvino.Core.Models;
 using CRM.Talvino.Infrastructure;
 using CRM.Talvino.Web.Services;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -153,11 +154,6 @@ namespace CRM.Talvino.Tests
             {
                 return cliente.GetStringAsync(_sitio.UrlWhatsApp + "_recibidos").Result;
             }
-        }
-
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
         /// <summary>

@@ -12,6 +12,7 @@ using CRM.Talvino.Core.Models;
 using CRM.Talvino.Infrastructure;
 using CRM.Talvino.Web.Services;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -343,9 +344,5 @@ namespace CRM.Talvino.Tests
             return "5959" + new Random().Next(10000000, 99999999);
         }
 
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
     }
 }

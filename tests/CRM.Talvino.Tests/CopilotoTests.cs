@@ -10,6 +10,7 @@ using System.Web.Script.Serialization;
 using CRM.Talvino.Core.Models;
 using CRM.Talvino.Web.Services;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -321,9 +322,5 @@ namespace CRM.Talvino.Tests
             return campos.ToDictionary(c => c.Item1, c => c.Item2);
         }
 
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
     }
 }

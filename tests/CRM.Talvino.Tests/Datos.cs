@@ -9,6 +9,12 @@ namespace CRM.Talvino.Tests
     /// </summary>
     internal static class Datos
     {
+        /// <summary>A name no other test uses: the tests share one database.</summary>
+        public static string Unico(string prefijo)
+        {
+            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
         public static int CrearEmpresa(this SitioFixture sitio, string nombre, string estadoSaaS = "Activa")
         {
             return (int)sitio.SqlEntero(
@@ -41,7 +47,7 @@ namespace CRM.Talvino.Tests
         /// </summary>
         public static int DarPlanConWhatsApp(this SitioFixture sitio, int empresaId, bool ia = false)
         {
-            string codigo = "PLAN" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string codigo = Unico("PLAN");
             sitio.Sql(
                 "INSERT INTO PlanesSaaS (Codigo, Nombre, WhatsAppModo, IAEnabled, WhatsAppEnabled, EsEnterprise, PermiteLimitesPersonalizados, Orden, VisibleEnRegistro, Activo, FechaCreacion) " +
                 "VALUES (@codigo, @codigo, 'Incluido', @ia, 1, 0, 0, 9, 0, 1, @ahora); " +

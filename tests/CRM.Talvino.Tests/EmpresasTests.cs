@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using CRM.Talvino.Core.Models;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -298,9 +299,5 @@ namespace CRM.Talvino.Tests
             return campos;
         }
 
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
     }
 }

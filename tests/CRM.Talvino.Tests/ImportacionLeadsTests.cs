@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CRM.Talvino.Web.Services;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -175,11 +176,6 @@ namespace CRM.Talvino.Tests
         public void XlsxTableReader_HojaSoloConEncabezados_NoDevuelveFilas()
         {
             Assert.Empty(new XlsxTableReader().Leer(new MemoryStream(Xlsx(Encabezados))));
-        }
-
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
         /// <summary>A fresh company with one product, and a browser signed in as its administrator.</summary>

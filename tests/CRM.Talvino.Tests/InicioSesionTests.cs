@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -17,11 +18,6 @@ namespace CRM.Talvino.Tests
         public InicioSesionTests(SitioFixture sitio)
         {
             _sitio = sitio;
-        }
-
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
         [Fact]

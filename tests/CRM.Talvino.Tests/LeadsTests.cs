@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -227,11 +228,6 @@ namespace CRM.Talvino.Tests
             var navegador = _sitio.NuevoNavegador();
             navegador.IniciarSesion(usuario, "Clave1234");
             return (navegador, empresa, producto);
-        }
-
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
         private long EstadoId(string nombre)

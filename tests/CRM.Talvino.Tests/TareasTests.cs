@@ -7,6 +7,7 @@ using CRM.Talvino.Web.Controllers;
 using CRM.Talvino.Web.Services;
 using CRM.Talvino.Web.ViewModels;
 using Xunit;
+using static CRM.Talvino.Tests.Datos;
 
 namespace CRM.Talvino.Tests
 {
@@ -301,9 +302,5 @@ namespace CRM.Talvino.Tests
             return fecha.ToString("yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture);
         }
 
-        private static string Unico(string prefijo)
-        {
-            return prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
     }
 }
