@@ -23,11 +23,11 @@ namespace CRM.Talvino.Web.Services
         }
 
         protected override PeticionIA CrearPeticionPrueba() {
-            return Crear("Responde solamente con la palabra OK.", null, 16);
+            return Crear(InstruccionPrueba, null, 16);
         }
 
         protected override PeticionIA CrearPeticionAnalisis(string contexto) {
-            const string sistema = "Actúa como copiloto comercial de Talvino. Analiza solo la información proporcionada. No inventes contactos, compromisos, precios ni hechos. Sugiere una acción concreta. La fecha debe usar yyyy-MM-ddTHH:mm:ss, ser posterior a hoy o quedar vacía si no corresponde. El mensaje debe ser breve, profesional, en español y quedar como borrador, nunca como envío automático. Devuelve exclusivamente un objeto JSON válido con estas propiedades: resumen, prioridad (A, B o C), proxima_accion, fecha_proxima_accion, mensaje_whatsapp, explicacion y confianza (entero de 0 a 100).";
+            const string sistema = InstruccionSistemaAnalisis;
             return Crear(contexto, sistema, 1200);
         }
 

@@ -18,10 +18,10 @@ namespace CRM.Talvino.Web.Services
     /// </summary>
     internal abstract class ServicioProveedorIA : IServicioIA
     {
-        /// <summary>Connection test prompt, the same one used by ServicioOpenAICompatibleIA.</summary>
+        /// <summary>Connection test prompt of every adapter.</summary>
         protected const string InstruccionPrueba = "Responde solamente con la palabra OK.";
 
-        /// <summary>Lead analysis system prompt, the same one used by ServicioOpenAICompatibleIA.</summary>
+        /// <summary>Lead analysis system prompt of every adapter.</summary>
         protected const string InstruccionSistemaAnalisis = "Actúa como copiloto comercial de Talvino. Analiza solo la información proporcionada. No inventes contactos, compromisos, precios ni hechos. Sugiere una acción concreta. La fecha debe usar yyyy-MM-ddTHH:mm:ss, ser posterior a hoy o quedar vacía si no corresponde. El mensaje debe ser breve, profesional, en español y quedar como borrador, nunca como envío automático. Devuelve exclusivamente un objeto JSON válido con estas propiedades: resumen, prioridad (A, B o C), proxima_accion, fecha_proxima_accion, mensaje_whatsapp, explicacion y confianza (entero de 0 a 100).";
 
         private const string EstadoExitosa = "Exitosa";
