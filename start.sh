@@ -23,6 +23,8 @@ if [ ! -f "$sitio/App_Data/CRM_Talvino.db" ]; then
 fi
 
 run=$(mktemp -d)
+# Con nginx arrancado como root, su worker corre como nobody y guarda ahí los cuerpos grandes.
+chmod 755 "$run"
 cat > "$run/nginx.conf" <<CONF
 daemon off;
 worker_processes 1;

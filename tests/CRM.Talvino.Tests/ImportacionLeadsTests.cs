@@ -82,16 +82,18 @@ namespace CRM.Talvino.Tests
         {
             var (navegador, empresa, producto) = Preparar();
             int campana = CrearCampana(empresa, producto, "Invierno");
-            byte[] archivo = Xlsx(Encabezados, "Vet Uno|Luque|0971 1|||", "Vet Dos|Itá|0971 2|||", "|Luque||||");
+            // 600 rows: the upload and the preview are larger than nginx keeps in memory, so they pass
+            // through the temporary folder that start.sh gives it.
+            byte[] archivo = Xlsx(new[] { Encabezados }.Concat(Enumerable.Range(1, 600).Select(i => "Vet " + i + "|Luque|0971 " + i + "|||")).Concat(new[] { "|Luque||||" }).ToArray());
 
-            _sitio.Sql("UPDATE Empresas SET LimiteLeads = 1 WHERE EmpresaId = @e", ("@e", empresa));
+            _sitio.Sql("UPDATE Empresas SET LimiteLeads = 599 WHERE EmpresaId = @e", ("@e", empresa));
             Assert.Contains("La importación supera el límite de leads del plan.", Subir(navegador, producto, campana, archivo).Html);
 
-            _sitio.Sql("UPDATE Empresas SET LimiteLeads = 2 WHERE EmpresaId = @e", ("@e", empresa));
+            _sitio.Sql("UPDATE Empresas SET LimiteLeads = 600 WHERE EmpresaId = @e", ("@e", empresa));
             var pagina = Subir(navegador, producto, campana, archivo);
             Assert.Equal("/Leads", Enviar(navegador, "ImportacionLeads/Confirmar", pagina).Redireccion);
 
-            Assert.Equal(2L, _sitio.SqlEntero(
+            Assert.Equal(600L, _sitio.SqlEntero(
                 "SELECT COUNT(*) FROM Leads l JOIN EstadosLead e ON e.EstadoLeadId = l.EstadoLeadId " +
                 "WHERE l.EmpresaId = @e AND l.ProductoId = @p AND l.CampanaId = @c AND e.Nombre = 'Nuevo' AND l.Fuente = 'Importación Excel' AND l.Activo = 1",
                 ("@e", empresa), ("@p", producto), ("@c", campana)));
