@@ -121,22 +121,32 @@ namespace CRM.Talvino.Tests
         }
 
         [Fact]
-        public void CambiarEmpresa_SoloAUnaEmpresaDelUsuario()
+        public void CambiarEmpresa_SoloAUnaEmpresaDelUsuario_YSigueLosPermisosDeLaElegida()
         {
+            int primera = _sitio.CrearEmpresa(Unico("Primera "));
             int segunda = _sitio.CrearEmpresa(Unico("Segunda "));
             int ajena = _sitio.CrearEmpresa(Unico("Ajena "));
             string nombre = Unico("dos");
-            _sitio.CrearUsuario(nombre, "Clave1234", "Administrador", _sitio.CrearEmpresa(Unico("Primera ")), segunda);
+            int usuarioId = _sitio.CrearUsuario(nombre, "Clave1234", "Administrador", primera, segunda);
+            // In the second company a role of its own without Tareas.Ver: the switch lands on Home there.
+            _sitio.Sql(
+                "INSERT INTO Roles (Nombre, Activo, FechaCreacion) VALUES (@rol, 1, @ahora); " +
+                "INSERT INTO RolesPermisos (RolId, PermisoId, Activo, FechaCreacion) SELECT (SELECT RolId FROM Roles WHERE Nombre = @rol), PermisoId, 1, @ahora FROM Permisos WHERE Codigo IN ('Dashboard.Ver', 'Tenant.Cambiar'); " +
+                "UPDATE UsuariosEmpresasRoles SET RolId = (SELECT RolId FROM Roles WHERE Nombre = @rol) WHERE UsuarioId = @usuario AND EmpresaId = @empresa;",
+                ("@rol", Unico("Tablero ")), ("@ahora", DateTime.Now), ("@usuario", usuarioId), ("@empresa", segunda));
             var navegador = _sitio.NuevoNavegador();
             navegador.IniciarSesion(nombre, "Clave1234");
 
             var cambio = navegador.EnviarFormulario("Tenant/Cambiar", new Dictionary<string, string> { ["empresaId"] = segunda.ToString() }, "Home/Index");
             Assert.Contains("Empresa activa actualizada.", cambio.Html);
             Assert.Contains("selected=\"selected\">Segunda", cambio.Html);
+            Assert.Equal(HttpStatusCode.OK, cambio.Estado);
+            Assert.Equal("/", cambio.Ruta);
+            Assert.Equal("/Tareas", navegador.EnviarFormulario("Tenant/Cambiar", new Dictionary<string, string> { ["empresaId"] = primera.ToString() }, "Home/Index").Ruta);
 
             var rechazo = navegador.EnviarFormulario("Tenant/Cambiar", new Dictionary<string, string> { ["empresaId"] = ajena.ToString() }, "Home/Index");
             Assert.Contains("No tiene acceso a la empresa seleccionada.", rechazo.Html);
-            Assert.Contains("selected=\"selected\">Segunda", rechazo.Html);
+            Assert.Contains("selected=\"selected\">Primera", rechazo.Html);
         }
 
         [Fact]

@@ -52,6 +52,8 @@ namespace CRM.Talvino.Web.Security
             }
 
             Guardar(httpContext, empresaId);
+            // Los permisos ya leídos en esta petición son los de la empresa anterior.
+            httpContext.Items.Remove("PermisosUsuario.Codigos");
             return true;
         }
 
