@@ -146,6 +146,7 @@ namespace CRM.Talvino.Tests
             });
             Assert.Contains("Integración IA guardada correctamente.", guardado.Html);
             Assert.Contains("••••••••4321", guardado.Html);
+            Assert.Contains("name=\"Temperatura\" type=\"text\" value=\"0,5\"", guardado.Html);
 
             var probado = navegador.EnviarFormulario("EmpresaConfiguracion/ProbarIA", new Dictionary<string, string>(), "EmpresaConfiguracion/IA");
             Assert.Contains("Conexión exitosa con Google Gemini.", probado.Html);

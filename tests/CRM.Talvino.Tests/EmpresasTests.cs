@@ -173,6 +173,11 @@ namespace CRM.Talvino.Tests
             plan["ConfirmarCambioCodigo"] = "true";
             Assert.Contains("Plan SaaS actualizado correctamente.", admin.EnviarFormulario("PlanesSaaS/Edit", plan, edicion).Html);
             Assert.Equal(codigo + "X|10", Fila("SELECT PlanCodigo || '|' || LimiteUsuarios FROM Empresas WHERE EmpresaId = @id", empresa));
+            // An Enterprise plan without custom limits also overwrites its companies: it may not take WhatsApp away.
+            plan["CodigoOriginal"] = plan["Codigo"];
+            plan["EsEnterprise"] = "true";
+            plan["WhatsAppModo"] = "No";
+            Assert.Contains("no puede quitar WhatsApp porque la empresa", admin.EnviarFormulario("PlanesSaaS/Edit", plan, edicion).Html);
 
             var desactivado = admin.EnviarFormulario("PlanesSaaS/CambiarActivo", Campos("id", planId), "PlanesSaaS/Details/" + planId);
             Assert.Contains("Plan desactivado para nuevas asignaciones; las empresas existentes lo conservan.", desactivado.Html);

@@ -115,7 +115,7 @@ namespace CRM.Talvino.Tests
         }
 
         [Fact]
-        public void Formulario_RechazaArchivoQueNoEsXlsx_YCampanaDeOtroProducto()
+        public void Formulario_RechazaArchivoQueNoEsXlsx_EncabezadosRepetidosYCampanaDeOtroProducto()
         {
             var (navegador, empresa, producto) = Preparar();
             int campanaAjena = CrearCampana(empresa, _sitio.CrearProducto(empresa, "Otro"), "Ajena");
@@ -124,6 +124,7 @@ namespace CRM.Talvino.Tests
             var csv = Subir(navegador, producto, null, Encoding.UTF8.GetBytes("Nombre empresa\nVet Uno\n"), "leads.csv");
             Assert.Contains("El archivo debe estar en formato .xlsx.", csv.Html);
             Assert.Contains("<form action=\"/ImportacionLeads/Previsualizar\"", csv.Html);
+            Assert.Contains("El archivo tiene encabezados repetidos.", Subir(navegador, producto, null, Xlsx("Nombre empresa|Teléfono|Telefono", "Vet Uno|0971 1|0971 2")).Html);
 
             var ajena = Subir(navegador, producto, campanaAjena, archivo);
             Assert.Contains("La campaña no corresponde al producto seleccionado.", ajena.Html);

@@ -114,14 +114,17 @@ namespace CRM.Talvino.Tests
             Assert.Contains("El usuario deberá cambiar su contraseña al iniciar.", Accion(jefe, "ForzarCambioPassword", id.ToString()));
             Assert.Equal("/Account/CambiarPasswordObligatorio", _sitio.NuevoNavegador().IniciarSesion(nombre, Clave).Ruta);
 
-            var reset = jefe.EnviarFormulario("Usuarios/ResetPassword", new Dictionary<string, string>
+            Respuesta Restablecer(int usuarioId) => jefe.EnviarFormulario("Usuarios/ResetPassword", new Dictionary<string, string>
             {
-                ["UsuarioId"] = id.ToString(),
+                ["UsuarioId"] = usuarioId.ToString(),
                 ["NuevaPassword"] = "Reinicio789",
                 ["ConfirmarPassword"] = "Reinicio789",
                 ["DebeCambiarPassword"] = "false"
-            }, "Usuarios/ResetPassword/" + id);
-            Assert.Contains("Contraseña restablecida correctamente.", reset.Html);
+            }, "Usuarios/ResetPassword/" + usuarioId);
+            // The password is global: a user who also belongs to another company is not reset here.
+            int compartido = _sitio.CrearUsuario(Unico("comp"), Clave, "Comercial", empresa, _sitio.CrearEmpresa(Unico("Otra ")));
+            Assert.Contains("Solo un SuperAdministrador puede restablecer la contraseña de un usuario que también accede a otras empresas.", Restablecer(compartido).Html);
+            Assert.Contains("Contraseña restablecida correctamente.", Restablecer(id).Html);
             Assert.Equal("/Tareas", _sitio.NuevoNavegador().IniciarSesion(nombre, "Reinicio789").Ruta);
         }
 

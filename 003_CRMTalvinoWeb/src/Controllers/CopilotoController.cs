@@ -229,11 +229,11 @@ namespace CRM.Talvino.Web.Controllers
 
             // Protege contra doble clic: el marcador único no depende del texto, por si el usuario editó el mensaje.
             string marcador = "Sugerencia IA #" + sugerencia.SugerenciaIAId;
-            // The check finds an earlier WhatsApp activity by the marker text in its comment, not
+            // The check finds an earlier WhatsApp activity by the marker that opens its comment, not
             // by the message, so a confirmation with edited text is still seen as a repeat.
             bool yaRegistrado = _db.ActividadesLead.Any(a =>
                 a.EmpresaId == empresaId && a.LeadId == sugerencia.LeadId && a.Activo &&
-                a.TipoActividadId == tipoWhatsAppId.Value && a.Comentario.Contains(marcador));
+                a.TipoActividadId == tipoWhatsAppId.Value && a.Comentario.StartsWith(marcador + " |"));
             if (yaRegistrado)
             {
                 TempData["Mensaje"] = "El envío de este borrador ya estaba registrado en la línea de tiempo.";

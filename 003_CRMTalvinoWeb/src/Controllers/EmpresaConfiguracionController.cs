@@ -490,6 +490,8 @@ namespace CRM.Talvino.Web.Controllers
             var empresa = _db.Empresas.First(e => e.EmpresaId == empresaId);
             var configuracion = ServicioIntegraciones.ObtenerIA(empresaId);
             var integracion = configuracion == null ? null : configuracion.Integracion;
+            // The stored temperature was written with the invariant culture; .2 when none is stored.
+            decimal temperatura;
             return new IAIntegracionViewModel
             {
                 EmpresaNombre = empresa.NombreComercial,
@@ -500,7 +502,7 @@ namespace CRM.Talvino.Web.Controllers
                 Modelo = configuracion == null ? "gemini-2.5-flash" : configuracion.Configuracion.Modelo,
                 BaseUrl = configuracion == null ? null : configuracion.Configuracion.EndpointApi,
                 MaxSolicitudesDiarias = configuracion == null ? 100 : configuracion.Configuracion.MaxSolicitudesDiarias,
-                Temperatura = .2m,
+                Temperatura = decimal.TryParse(ServicioIntegraciones.ObtenerValor(integracion, "Temperatura"), NumberStyles.Number, CultureInfo.InvariantCulture, out temperatura) ? temperatura : .2m,
                 Timeout = configuracion == null ? 30 : configuracion.Configuracion.TimeoutSegundos,
                 ApiKeyConfigurada = configuracion != null && !string.IsNullOrWhiteSpace(configuracion.ApiKey),
                 ApiKeyEnmascarada = configuracion == null ? null : SecretEncryptionService.Enmascarar(configuracion.ApiKey),

@@ -151,6 +151,11 @@ namespace CRM.Talvino.Web.Controllers
             {
                 ModelState.AddModelError(nameof(model.Archivo), "El contenido interno del archivo Excel no es válido.");
             }
+            catch (ArgumentException)
+            {
+                // Two headers that read as the same column.
+                ModelState.AddModelError(nameof(model.Archivo), "El archivo tiene encabezados repetidos. Deje una sola columna por encabezado.");
+            }
 
             PrepararListas(model.ProductoId, model.CampanaId);
             return View("Index", model);
@@ -263,7 +268,7 @@ namespace CRM.Talvino.Web.Controllers
         private FilaImportacionLeadViewModel MapearFila(FilaXlsx origen, IDictionary<string, EstadoLead> estados, EstadoLead estadoPredeterminado)
         {
             // Headers are normalized before lookup. If two headers normalize to the same key,
-            // ToDictionary throws ArgumentException, which neither catch block below handles.
+            // ToDictionary throws ArgumentException, which Previsualizar reports as repeated headers.
             var valores = origen.Valores.ToDictionary(x => NormalizarTexto(x.Key), x => x.Value);
             var estadoTexto = Obtener(valores, "estado", "estado comercial", "estado lead");
             // An unknown or blank state text falls back to the default state rather than rejecting

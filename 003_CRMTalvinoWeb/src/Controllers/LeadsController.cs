@@ -511,7 +511,7 @@ namespace CRM.Talvino.Web.Controllers
                     .FirstOrDefault();
                 if (!tipoActividadId.HasValue)
                 {
-                    ModelState.AddModelError(string.Empty, "No existe el tipo de actividad WhatsApp enviado.");
+                    ModelState.AddModelError(string.Empty, "Meta aceptó el mensaje, pero no existe el tipo de actividad WhatsApp enviado. No reintente el envío.");
                     return View("~/Views/WhatsAppLead/Confirmar.cshtml", modeloServidor);
                 }
 

@@ -237,9 +237,9 @@ namespace CRM.Talvino.Web.Controllers
 
         private void ValidarConsumoActualEnEmpresasAsignadas(PlanSaaSEditarViewModel model, int planId)
         {
-            // Enterprise and configurable plans do not push their values onto companies, so
-            // current usage is not checked against them.
-            if (model.EsEnterprise || model.PermiteLimitesPersonalizados) return;
+            // Configurable plans do not push their values onto companies, so current usage is not
+            // checked against them.
+            if (model.PermiteLimitesPersonalizados) return;
 
             foreach (var empresa in _db.Empresas.Where(e => e.PlanSaaSId == planId).ToList())
             {

@@ -460,6 +460,14 @@ namespace CRM.Talvino.Web.Controllers
                 ModelState.AddModelError("NuevaPassword", mensajeValidacion);
             }
 
+            // The password is global: an account that also belongs to another company, or a
+            // SuperAdministrador, is reset only by a super administrator.
+            if (!TenantContext.EsSuperAdministrador(HttpContext)
+                && (TenantContext.EsSuperAdministrador(_db, u.UsuarioId) || _db.UsuariosEmpresas.Any(ue => ue.UsuarioId == u.UsuarioId && ue.EmpresaId != membresia.EmpresaId)))
+            {
+                ModelState.AddModelError(string.Empty, "Solo un SuperAdministrador puede restablecer la contraseña de un usuario que también accede a otras empresas.");
+            }
+
             if (!ModelState.IsValid)
             {
                 model.NuevaPassword = null;

@@ -91,9 +91,10 @@ namespace CRM.Talvino.Web.Services
         /// </summary>
         private void RegistrarAuditoriaEvento(int empresaId, int? usuarioId, string evento, string descripcion)
         {
+            AuditoriaSeguridad auditoria = null;
             try
             {
-                var auditoria = new AuditoriaSeguridad
+                auditoria = new AuditoriaSeguridad
                 {
                     EmpresaId = empresaId,
                     UsuarioId = usuarioId,
@@ -108,6 +109,8 @@ namespace CRM.Talvino.Web.Services
             }
             catch
             {
+                // A row that failed to save is no longer tracked, so the caller's own saves go on.
+                if (auditoria != null) _db.Entry(auditoria).State = EntityState.Detached;
             }
         }
 

@@ -228,8 +228,8 @@ namespace CRM.Talvino.Web.Services
             if (configuracion == null) return false;
 
             // Unlike Crear, a blank provider is not defaulted here, so it simply falls through to
-            // the key check.
-            if (string.Equals(configuracion.Proveedor, CatalogoProveedoresIA.OpenAICompatible, StringComparison.OrdinalIgnoreCase))
+            // the key check; like Crear, the provider is compared trimmed.
+            if (string.Equals(configuracion.Proveedor?.Trim(), CatalogoProveedoresIA.OpenAICompatible, StringComparison.OrdinalIgnoreCase))
             {
                 var endpointValidado = Uri.TryCreate(configuracion.EndpointApi, UriKind.Absolute, out var endpoint);
                 var endpointSeguro =

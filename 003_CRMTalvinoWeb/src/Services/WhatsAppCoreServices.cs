@@ -28,8 +28,10 @@ namespace CRM.Talvino.Web.Services
         public static ContactoLead ObtenerContactoPrincipal(Lead lead)
         {
             return lead?.Contactos?
-                .Where(c => c.Activo && c.EsPrincipal)
-                .OrderByDescending(c => c.FechaModificacion ?? c.FechaCreacion)
+                .Where(c => c.Activo)
+                .OrderByDescending(c => c.EsPrincipal)
+                .ThenByDescending(c => c.FechaModificacion)
+                .ThenByDescending(c => c.FechaCreacion)
                 .FirstOrDefault();
         }
 

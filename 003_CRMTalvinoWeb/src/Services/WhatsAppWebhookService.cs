@@ -122,8 +122,8 @@ namespace CRM.Talvino.Web.Services
         {
             // Status events carry the id of a message sent earlier, so the matching activity is
             // found by MetaMessageId within the company. With no match the event is still marked
-            // processed.
-            var actividad = _db.ActividadesLead.Include(a => a.Lead).FirstOrDefault(a => a.EmpresaId == empresaId && a.MetaMessageId == item.MetaMessageId);
+            // processed, and so is an event with no message id.
+            var actividad = item.MetaMessageId == null ? null : _db.ActividadesLead.Include(a => a.Lead).FirstOrDefault(a => a.EmpresaId == empresaId && a.MetaMessageId == item.MetaMessageId);
             if (actividad != null)
             {
                 evento.AsociadoLeadId = actividad.LeadId;
@@ -149,8 +149,8 @@ namespace CRM.Talvino.Web.Services
         private void ProcesarMensaje(WhatsAppWebhookItem item, WhatsAppWebhookEvento evento, int empresaId)
         {
             // A message whose id is already on an activity is linked to it and not logged again,
-            // so a replayed message creates no second activity.
-            var existente = _db.ActividadesLead.FirstOrDefault(a => a.EmpresaId == empresaId && a.MetaMessageId == item.MetaMessageId);
+            // so a replayed message creates no second activity. A message with no id matches none.
+            var existente = item.MetaMessageId == null ? null : _db.ActividadesLead.FirstOrDefault(a => a.EmpresaId == empresaId && a.MetaMessageId == item.MetaMessageId);
             if (existente != null)
             {
                 evento.AsociadoLeadId = existente.LeadId;
@@ -276,9 +276,8 @@ namespace CRM.Talvino.Web.Services
                     {
                         var msg = Diccionario(msgObj); var id = Texto(msg, "id"); var tipo = Texto(msg, "type");
                         var textoMensaje = string.Equals(tipo, "text", StringComparison.OrdinalIgnoreCase) ? Texto(Diccionario(Valor(msg, "text")), "body") : "[Mensaje no textual: " + (string.IsNullOrWhiteSpace(tipo) ? "desconocido" : tipo) + "]";
-                        // A message with no id gets a hash of its deserialized object's ToString()
-                        // as its key.
-                        result.Add(new WhatsAppWebhookItem { EventId = "message:" + (id ?? CrearHash(msgObj == null ? string.Empty : msgObj.ToString())), TipoEvento = "mensaje", WaId = string.IsNullOrWhiteSpace(waId) ? Texto(msg, "from") : waId, PhoneNumberId = phoneNumberId, WabaId = wabaId, MetaMessageId = id, FromNumber = Texto(msg, "from"), ToNumber = displayPhoneNumber, TextoMensaje = textoMensaje, TipoMensaje = tipo, FechaEventoUtc = ParsearTimestamp(Texto(msg, "timestamp")) });
+                        // A message with no id gets a hash of its JSON as its key.
+                        result.Add(new WhatsAppWebhookItem { EventId = "message:" + (id ?? CrearHash(msgObj == null ? string.Empty : new JavaScriptSerializer().Serialize(msgObj))), TipoEvento = "mensaje", WaId = string.IsNullOrWhiteSpace(waId) ? Texto(msg, "from") : waId, PhoneNumberId = phoneNumberId, WabaId = wabaId, MetaMessageId = id, FromNumber = Texto(msg, "from"), ToNumber = displayPhoneNumber, TextoMensaje = textoMensaje, TipoMensaje = tipo, FechaEventoUtc = ParsearTimestamp(Texto(msg, "timestamp")) });
                     }
                     foreach (var statusObj in Lista(Valor(value, "statuses")))
                     {

@@ -76,7 +76,7 @@ namespace CRM.Talvino.Web.Services
 
                 // Header cells that are blank are ignored, and their columns are not exported.
                 // Duplicate header text after trimming makes the later ToDictionary throw
-                // ArgumentException.
+                // ArgumentException, which Previsualizar reports as repeated headers.
                 var encabezados = filas[0].Item2
                     .Where(x => !string.IsNullOrWhiteSpace(x.Value))
                     .ToDictionary(x => x.Key, x => x.Value.Trim());
