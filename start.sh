@@ -2,7 +2,7 @@
 # Arranca el CRM en http://127.0.0.1:${PUERTO:-8080}/ con nginx y fastcgi-mono-server4, en primer
 # plano hasta Ctrl+C. Compila (salvo SIN_COMPILAR=1) y crea la base SQLite desde
 # App_Data/Esquema.sql cuando no existe.
-#   SITIO        raíz del sitio (por defecto 003_CRMTalvinoWeb)
+#   SITIO        raíz del sitio (por defecto CRM.Talvino.Web)
 #   PUERTO       puerto HTTP (8080)      PUERTO_FCGI  puerto FastCGI interno (9080)
 # También arranca los sustitutos locales de stubs/: la WhatsApp Cloud API en PUERTO_WHATSAPP (9101,
 # token WHATSAPP_TOKEN, por defecto token-local-whatsapp; Web.config apunta a ese puerto con
@@ -10,12 +10,12 @@
 # integración de IA de la empresa se configura como http://127.0.0.1:9102).
 set -euo pipefail
 raiz=$(cd "$(dirname "$0")" && pwd)
-sitio=$(cd "${SITIO:-$raiz/003_CRMTalvinoWeb}" && pwd)
+sitio=$(cd "${SITIO:-$raiz/CRM.Talvino.Web}" && pwd)
 puerto=${PUERTO:-8080}
 puerto_fcgi=${PUERTO_FCGI:-9080}
 
 if [ "${SIN_COMPILAR:-0}" != 1 ]; then
-    dotnet build "$raiz/003_CRMTalvinoWeb/CRM.Talvino.Web.csproj" -nologo -v q
+    dotnet build "$raiz/CRM.Talvino.Web/CRM.Talvino.Web.csproj" -nologo -v q
 fi
 
 if [ ! -f "$sitio/App_Data/CRM_Talvino.db" ]; then

@@ -19,7 +19,7 @@ namespace CRM.Talvino.Tests
             string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             string ruta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CRM_Pruebas.db");
             File.Delete(ruta);
-            Ejecutar(ruta, File.ReadAllText(Path.Combine(repo, "003_CRMTalvinoWeb", "App_Data", "Esquema.sql")));
+            Ejecutar(ruta, File.ReadAllText(Path.Combine(repo, "CRM.Talvino.Web", "App_Data", "Esquema.sql")));
             return ruta;
         });
 

@@ -39,7 +39,7 @@ namespace CRM.Talvino.Tests
         public SitioFixture()
         {
             string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-            string origen = Path.Combine(repo, "003_CRMTalvinoWeb");
+            string origen = Path.Combine(repo, "CRM.Talvino.Web");
             _raiz = Path.Combine(Path.GetTempPath(), "crm-prueba-" + Guid.NewGuid().ToString("N"));
             foreach (string carpeta in new[] { "bin", "Views", "App_Data" })
             {

@@ -1,1 +1,0 @@
-<%@ Application Codebehind="src/Global.asax.cs" Inherits="CRM.Talvino.Web.MvcApplication" Language="C#" %>

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="CRM.Talvino.Web.MvcApplication" Language="C#" %>
