@@ -16,9 +16,9 @@ namespace CRM.Talvino.Web
             filters.Add(new HandleErrorAttribute());
             // [Authorize] global: todas las acciones requieren sesión.
             filters.Add(new AuthorizeAttribute());
-            // Fase 15/F: fuerza cambio de contraseña cuando corresponde.
+            // Fuerza cambio de contraseña cuando corresponde.
             filters.Add(new CambioPasswordObligatorioFilter());
-            // Fase 15/G: exige empresa activa.
+            // Exige empresa activa.
             filters.Add(new EmpresaActivaFilter());
         }
     }

@@ -4,7 +4,7 @@ using System.ComponentModel.DataAnnotations;
 namespace CRM.Talvino.Web.ViewModels
 {
     /// <summary>
-    /// Fase 15/I: formulario para confirmar el envío a WhatsApp Cloud.
+    /// Formulario para confirmar el envío a WhatsApp Cloud.
     /// </summary>
     public class ConfirmarCloudSugerenciaViewModel
     {

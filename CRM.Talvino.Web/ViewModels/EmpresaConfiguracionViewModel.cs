@@ -46,7 +46,7 @@ namespace CRM.Talvino.Web.ViewModels
     }
 
     /// <summary>
-    /// Fase 15/F: parámetros generales por empresa (configuración no sensible).
+    /// Parámetros generales por empresa (configuración no sensible).
     /// </summary>
     public class EmpresaParametrosGeneralesViewModel
     {

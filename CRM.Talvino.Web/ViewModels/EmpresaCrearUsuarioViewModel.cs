@@ -4,7 +4,7 @@ using System.Web.Mvc;
 namespace CRM.Talvino.Web.ViewModels
 {
     /// <summary>
-    /// Fase 15/E: alta administrativa de un usuario dentro de una empresa.
+    /// Alta administrativa de un usuario dentro de una empresa.
     /// </summary>
     public class EmpresaCrearUsuarioViewModel
     {

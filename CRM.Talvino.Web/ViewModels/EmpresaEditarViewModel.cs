@@ -5,7 +5,7 @@ using System.Web.Mvc;
 
 namespace CRM.Talvino.Web.ViewModels
 {
-    // Fase 15/B: resúmenes y ViewModels de empresas (SuperAdmin).
+    // Resúmenes y ViewModels de empresas (SuperAdmin).
 
     public class EmpresaListaViewModel
     {

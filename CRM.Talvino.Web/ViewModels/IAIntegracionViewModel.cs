@@ -5,7 +5,7 @@ using System.Web.Mvc;
 namespace CRM.Talvino.Web.ViewModels
 {
     /// <summary>
-    /// Fase 15/I: configuración IA Cloud por empresa. Mismo patrón que
+    /// Configuración IA Cloud por empresa. Mismo patrón que
     /// WhatsAppIntegracionViewModel: el secreto (API Key) nunca se muestra
     /// completo y se recibe en un campo propio.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Web.Mvc;
 
 namespace CRM.Talvino.Web.ViewModels
 {
-    // Fase 15/C: resúmenes y ViewModels de planes SaaS (SuperAdmin).
+    // Resúmenes y ViewModels de planes SaaS (SuperAdmin).
 
     public class PlanSaaSListaViewModel
     {

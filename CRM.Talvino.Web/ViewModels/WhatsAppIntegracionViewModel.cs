@@ -5,7 +5,7 @@ using System.Web.Mvc;
 namespace CRM.Talvino.Web.ViewModels
 {
     /// <summary>
-    /// Fase 15/H: configuración WhatsApp Cloud API (oficial) por empresa.
+    /// Configuración WhatsApp Cloud API (oficial) por empresa.
     /// AccessToken y AppSecret no se muestran completos: la UI recibe
     /// *Configurado + *Enmascarado y, para reemplazarlos, se escribe el
     /// valor nuevo en un campo propio aparte (*Nuevo).
