@@ -478,8 +478,8 @@ namespace CRM.Talvino.Web.Controllers
                 AccessTokenEnmascarado = config == null ? null : SecretEncryptionService.Enmascarar(config.AccessToken),
                 AppSecretEnmascarado = config == null ? null : SecretEncryptionService.Enmascarar(config.AppSecret),
                 UsaFallbackLegacy = config != null && config.UsaFallbackLegacy,
-                FechaUltimaPrueba = integracion == null ? (DateTime?)null : integracion.FechaUltimaPrueba,
-                UltimaPruebaExitosa = integracion == null ? (bool?)null : integracion.UltimaPruebaExitosa,
+                FechaUltimaPrueba = integracion == null ? null : integracion.FechaUltimaPrueba,
+                UltimaPruebaExitosa = integracion == null ? null : integracion.UltimaPruebaExitosa,
                 MensajeUltimaPrueba = integracion == null ? null : integracion.MensajeUltimaPrueba
             };
         }
@@ -506,8 +506,8 @@ namespace CRM.Talvino.Web.Controllers
                 Timeout = configuracion == null ? 30 : configuracion.Configuracion.TimeoutSegundos,
                 ApiKeyConfigurada = configuracion != null && !string.IsNullOrWhiteSpace(configuracion.ApiKey),
                 ApiKeyEnmascarada = configuracion == null ? null : SecretEncryptionService.Enmascarar(configuracion.ApiKey),
-                FechaUltimaPrueba = integracion == null ? (DateTime?)null : integracion.FechaUltimaPrueba,
-                UltimaPruebaExitosa = integracion == null ? (bool?)null : integracion.UltimaPruebaExitosa,
+                FechaUltimaPrueba = integracion == null ? null : integracion.FechaUltimaPrueba,
+                UltimaPruebaExitosa = integracion == null ? null : integracion.UltimaPruebaExitosa,
                 MensajeUltimaPrueba = integracion == null ? null : integracion.MensajeUltimaPrueba
             };
         }

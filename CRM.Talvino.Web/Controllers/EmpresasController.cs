@@ -106,7 +106,7 @@ namespace CRM.Talvino.Web.Controllers
             AplicarCamposSaaS(empresa, model, plan!);
 
             _db.Empresas.Add(empresa);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
 
             // Logged after the first save, because EmpresaId is only known once the insert has
             // run.
@@ -116,7 +116,7 @@ namespace CRM.Talvino.Web.Controllers
                 "EmpresaCreada",
                 "EmpresaId " + empresa.EmpresaId + " creada desde la administración SaaS.",
                 Request);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
 
             TempData["Mensaje"] = "Empresa creada correctamente.";
             return RedirectToAction("Details", new { id = empresa.EmpresaId });
@@ -242,7 +242,7 @@ namespace CRM.Talvino.Web.Controllers
                 "EmpresaEditada",
                 "EmpresaId " + empresa.EmpresaId + " actualizada.",
                 Request);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
 
             TempData["Mensaje"] = "Empresa actualizada correctamente.";
             return RedirectToAction("Details", new { id = empresa.EmpresaId });
@@ -285,7 +285,7 @@ namespace CRM.Talvino.Web.Controllers
                 "EstadoEmpresaCambiado",
                 "EmpresaId " + id + " cambió a " + estadoNormalizado + ".",
                 Request);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
             TempData["Mensaje"] = "Estado de la empresa actualizado.";
             return RedirectToAction("Details", new { id });
         }
@@ -326,7 +326,7 @@ namespace CRM.Talvino.Web.Controllers
                 empresa.Activo ? "EmpresaReactivada" : "EmpresaDesactivada",
                 "Cambio de Activo para EmpresaId " + id + ".",
                 Request);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
             TempData["Mensaje"] = empresa.Activo ? "Empresa reactivada." : "Empresa desactivada.";
             return RedirectToAction("Details", new { id });
         }
@@ -427,7 +427,7 @@ namespace CRM.Talvino.Web.Controllers
                 // Saved at once, before the role link is added. The assignment row then exists
                 // even if a later save fails.
                 _db.UsuariosEmpresas.Add(relacion);
-                ((DbContext)_db).SaveChanges();
+                _db.SaveChanges();
             }
             else
             {
@@ -465,7 +465,7 @@ namespace CRM.Talvino.Web.Controllers
                 "UsuarioAsignadoEmpresa",
                 "UsuarioId " + usuarioId + " asignado a EmpresaId " + model.EmpresaId + ".",
                 Request);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
 
             TempData["Mensaje"] = "Usuario asignado correctamente.";
             return RedirectToAction("Details", new { id = model.EmpresaId });
@@ -560,7 +560,7 @@ namespace CRM.Talvino.Web.Controllers
             // generated first. The three saves are not in one transaction, so a failure part-way
             // leaves a user with no company link or no role.
             _db.Usuarios.Add(usuario);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
 
             _db.UsuariosEmpresas.Add(new UsuarioEmpresa
             {
@@ -570,7 +570,7 @@ namespace CRM.Talvino.Web.Controllers
                 EsPrincipal = model.EsPrincipal,
                 FechaCreacion = ahora
             });
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
 
             _db.UsuariosEmpresasRoles.Add(new UsuarioEmpresaRol
             {
@@ -587,7 +587,7 @@ namespace CRM.Talvino.Web.Controllers
                 "UsuarioEmpresaCreado",
                 "UsuarioId " + usuario.UsuarioId + " creado para EmpresaId " + model.EmpresaId + ".",
                 Request);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
 
             TempData["Mensaje"] = "Usuario creado y asignado correctamente.";
             return RedirectToAction("Details", new { id = model.EmpresaId });
@@ -640,7 +640,7 @@ namespace CRM.Talvino.Web.Controllers
                 relacion.Activo ? "AccesoEmpresaActivado" : "AccesoEmpresaDesactivado",
                 "UsuarioId " + usuarioId + ", EmpresaId " + empresaId + ".",
                 Request);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
             TempData["Mensaje"] = relacion.Activo ? "Acceso activado." : "Acceso desactivado.";
             return RedirectToAction("Details", new { id = empresaId });
         }
@@ -665,7 +665,7 @@ namespace CRM.Talvino.Web.Controllers
             relacion.EsPrincipal = true;
             relacion.FechaModificacion = DateTime.Now;
 
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
             TempData["Mensaje"] = "Empresa marcada como principal para el usuario.";
             return RedirectToAction("Details", new { id = empresaId });
         }
@@ -725,7 +725,7 @@ namespace CRM.Talvino.Web.Controllers
                 "RolEmpresaActualizado",
                 "UsuarioId " + usuarioId + " recibió RolId " + rolId + " en EmpresaId " + empresaId + ".",
                 Request);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
             TempData["Mensaje"] = "Rol empresarial actualizado.";
             return RedirectToAction("Details", new { id = empresaId });
         }

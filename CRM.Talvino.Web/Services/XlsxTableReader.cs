@@ -18,11 +18,11 @@ namespace CRM.Talvino.Web.Services
         /// but a workbook using a different namespace URI yields no rows or sheets.
         /// </summary>
         private static readonly XNamespace Spreadsheet =
-            (XNamespace)"http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+            "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         private static readonly XNamespace RelacionesDocumento =
-            (XNamespace)"http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+            "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         private static readonly XNamespace RelacionesPaquete =
-            (XNamespace)"http://schemas.openxmlformats.org/package/2006/relationships";
+            "http://schemas.openxmlformats.org/package/2006/relationships";
 
         /// <summary>
         /// Only the first sheet is read. The first non-blank row supplies the headers, and each
