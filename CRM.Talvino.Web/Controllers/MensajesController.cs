@@ -573,11 +573,11 @@ namespace CRM.Talvino.Web.Controllers
                 return RedirigirOrigen(model.LeadId, model.Origen);
             }
 
-            var usuarioActual = ObtenerUsuarioActual();
+            var usuario = ObtenerUsuarioActual();
             var validacionSaaS = new SaaSLimiteService(_db)
                 .PuedeUsarWhatsApp(
                     EmpresaIdActual,
-                    usuarioActual?.UsuarioId);
+                    usuario?.UsuarioId);
 
             if (!validacionSaaS.Permitido)
             {
@@ -605,7 +605,6 @@ namespace CRM.Talvino.Web.Controllers
             if (lead == null)
                 return HttpNotFound();
 
-            var usuario = usuarioActual;
             if (usuario == null)
                 return new HttpStatusCodeResult(HttpStatusCode.Unauthorized);
 

@@ -55,7 +55,6 @@ namespace CRM.Talvino.Web.Controllers
                 return new HttpStatusCodeResult(System.Net.HttpStatusCode.NotFound);
 
             byte[] rawPayload;
-            string json;
             using (var buffer = new MemoryStream())
             {
                 // The whole body is copied before the size check, so the limit bounds what is
@@ -68,7 +67,7 @@ namespace CRM.Talvino.Web.Controllers
 
             // Signature checking receives both the raw bytes and the decoded text, and runs after
             // the empty-body rejection.
-            json = Encoding.UTF8.GetString(rawPayload);
+            var json = Encoding.UTF8.GetString(rawPayload);
             if (string.IsNullOrWhiteSpace(json))
                 return new HttpStatusCodeResult(System.Net.HttpStatusCode.BadRequest);
 

@@ -27,8 +27,7 @@ namespace CRM.Talvino.Web.Services
         }
 
         protected override PeticionIA CrearPeticionAnalisis(string contexto) {
-            const string sistema = InstruccionSistemaAnalisis;
-            return Crear(contexto, sistema, 1200);
+            return Crear(contexto, InstruccionSistemaAnalisis, 1200);
         }
 
         private PeticionIA Crear(string entrada, string sistema, int maxTokens) {

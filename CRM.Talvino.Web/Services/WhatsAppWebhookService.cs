@@ -114,8 +114,7 @@ namespace CRM.Talvino.Web.Services
 
         private int? ResolverEmpresaId(WhatsAppWebhookItem item)
         {
-            var integracion = new EmpresaIntegracionService(_db, new SecretEncryptionService()).ResolverEmpresaWhatsApp(item.PhoneNumberId, item.WabaId);
-            return integracion;
+            return new EmpresaIntegracionService(_db, new SecretEncryptionService()).ResolverEmpresaWhatsApp(item.PhoneNumberId, item.WabaId);
         }
 
         private void ProcesarStatus(WhatsAppWebhookItem item, WhatsAppWebhookEvento evento, int empresaId)
