@@ -32,11 +32,9 @@ namespace CRM.Talvino.Web.Controllers
             }
 
             TempData["Mensaje"] = "Empresa activa actualizada.";
-            // Both branches after Tareas.Ver lead to Home, so Dashboard.Ver does not change the
-            // target.
             return PermisosUsuario.Tiene(HttpContext, "Tareas.Ver")
                 ? RedirectToAction("Index", "Tareas")
-                : PermisosUsuario.Tiene(HttpContext, "Dashboard.Ver") ? RedirectToAction("Index", "Home") : RedirectToAction("Index", "Home");
+                : RedirectToAction("Index", "Home");
         }
 
         public ActionResult SinEmpresa()
