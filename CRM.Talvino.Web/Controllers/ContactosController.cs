@@ -124,10 +124,10 @@ namespace CRM.Talvino.Web.Controllers
             }
 
             var tenantId = EmpresaIdActual;
-            var entity = _db.ContactosLead.FirstOrDefault(c => c.EmpresaId == tenantId && c.ContactoId == contacto.ContactoId);
+            var actual = _db.ContactosLead.FirstOrDefault(c => c.EmpresaId == tenantId && c.ContactoId == contacto.ContactoId);
             // A missing, inactive or other-tenant contact all return 404. The posted LeadId must
             // match the stored one, so an edit can never move a contact to a different lead.
-            if (entity == null || !entity.Activo || entity.LeadId != contacto.LeadId)
+            if (actual == null || !actual.Activo || actual.LeadId != contacto.LeadId)
             {
                 return HttpNotFound();
             }
@@ -136,23 +136,23 @@ namespace CRM.Talvino.Web.Controllers
             {
                 // The contact being edited is excluded so that its own flag is not cleared before
                 // being set again.
-                QuitarPrincipalActual(entity.LeadId, entity.ContactoId);
+                QuitarPrincipalActual(actual.LeadId, actual.ContactoId);
             }
 
-            // Only the editable fields are copied onto the tracked entity. EmpresaId, LeadId,
+            // Only the editable fields are copied onto the tracked actual. EmpresaId, LeadId,
             // Activo and FechaCreacion keep their stored values.
-            entity.Nombre = contacto.Nombre;
-            entity.Cargo = contacto.Cargo;
-            entity.Telefono = contacto.Telefono;
-            entity.WhatsApp = contacto.WhatsApp;
-            entity.Email = contacto.Email;
-            entity.EsPrincipal = contacto.EsPrincipal;
-            entity.Observaciones = contacto.Observaciones;
-            entity.FechaModificacion = DateTime.Now;
+            actual.Nombre = contacto.Nombre;
+            actual.Cargo = contacto.Cargo;
+            actual.Telefono = contacto.Telefono;
+            actual.WhatsApp = contacto.WhatsApp;
+            actual.Email = contacto.Email;
+            actual.EsPrincipal = contacto.EsPrincipal;
+            actual.Observaciones = contacto.Observaciones;
+            actual.FechaModificacion = DateTime.Now;
 
             _db.SaveChanges();
             TempData["Mensaje"] = "Contacto actualizado correctamente.";
-            return RedirectToAction("Details", "Leads", new { id = entity.LeadId });
+            return RedirectToAction("Details", "Leads", new { id = actual.LeadId });
         }
 
         [HttpPost]

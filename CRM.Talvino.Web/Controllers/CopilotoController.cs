@@ -40,8 +40,8 @@ namespace CRM.Talvino.Web.Controllers
                 TempData["Error"] = limite.Mensaje;
                 return RedirectToAction("Details", "Leads", new { id = leadId });
             }
-            var integracionRepo = new EmpresaIntegracionService(_db, new SecretEncryptionService());
-            var integracion = integracionRepo.ObtenerIA(empresaId);
+            var servicioIntegraciones = new EmpresaIntegracionService(_db, new SecretEncryptionService());
+            var integracion = servicioIntegraciones.ObtenerIA(empresaId);
             var config = integracion?.Configuracion;
             IServicioIA servicio;
             // Manual mode is used when there is no configuration, when the integration is

@@ -122,17 +122,17 @@ namespace CRM.Talvino.Web.Controllers
                 };
 
                 var totalImportables = lote.Filas.Count(f => f.Importable);
-                var usuarioIdPreseleccion = _db.Usuarios
+                var usuarioId = _db.Usuarios
                     .Where(u => u.UserName == User.Identity.Name && u.Activo)
                     .Select(u => (int?)u.UsuarioId)
                     .FirstOrDefault();
                 // The plan limit is checked on the preview with the count of rows that passed
                 // validation. It is checked again on confirmation, since usage may have changed in
                 // between.
-                var validacionPlanPreseleccion = new SaaSLimiteService(_db).PuedeImportarLeads(empresaId, totalImportables, usuarioIdPreseleccion);
-                if (!validacionPlanPreseleccion.Permitido)
+                var validacionPlan = new SaaSLimiteService(_db).PuedeImportarLeads(empresaId, totalImportables, usuarioId);
+                if (!validacionPlan.Permitido)
                 {
-                    ModelState.AddModelError(string.Empty, validacionPlanPreseleccion.Mensaje);
+                    ModelState.AddModelError(string.Empty, validacionPlan.Mensaje);
                     PrepararListas(model.ProductoId, model.CampanaId);
                     return View("Index", model);
                 }

@@ -661,17 +661,17 @@ namespace CRM.Talvino.Web.Controllers
         {
             // Only the lead's own WhatsApp or Telefono is used here, with no fallback to a
             // contact. NumeroValido reflects the Paraguay normalization result.
-            var originalNumber = !string.IsNullOrWhiteSpace(lead.WhatsApp) ? lead.WhatsApp : lead.Telefono;
-            string normalizedNumber;
-            var valid = WhatsAppLinkService.TryNormalizarNumeroParaguay(originalNumber, out normalizedNumber);
+            var numeroOriginal = !string.IsNullOrWhiteSpace(lead.WhatsApp) ? lead.WhatsApp : lead.Telefono;
+            string numeroNormalizado;
+            var numeroValido = WhatsAppLinkService.TryNormalizarNumeroParaguay(numeroOriginal, out numeroNormalizado);
 
             return new WhatsAppLeadViewModel
             {
                 LeadId = lead.LeadId,
                 LeadNombre = lead.NombreEmpresa,
-                NumeroOriginal = originalNumber,
-                NumeroNormalizado = normalizedNumber,
-                NumeroValido = valid,
+                NumeroOriginal = numeroOriginal,
+                NumeroNormalizado = numeroNormalizado,
+                NumeroValido = numeroValido,
                 Mensaje = "Prueba desde CRM Talvino para lead " + lead.NombreEmpresa + " usando WhatsApp Cloud API.",
                 TokenOperacion = token != null && token.Value != Guid.Empty ? token.Value : Guid.NewGuid()
             };

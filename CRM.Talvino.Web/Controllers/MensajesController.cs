@@ -823,13 +823,13 @@ namespace CRM.Talvino.Web.Controllers
         /// </summary>
         private static string NormalizarOrigen(string origen)
         {
-            const string valor = "Tareas";
+            const string origenTareas = "Tareas";
 
             return string.Equals(
                 origen,
-                valor,
+                origenTareas,
                 StringComparison.OrdinalIgnoreCase)
-                ? valor
+                ? origenTareas
                 : "Lead";
         }
 

@@ -18,14 +18,14 @@ namespace CRM.Talvino.Web.Controllers
     public class WhatsAppTestController : TenantControllerBase
     {
         private readonly CrmDbContext _db = new CrmDbContext();
-        private readonly WhatsAppCloudApiService _service = new WhatsAppCloudApiService();
+        private readonly WhatsAppCloudApiService _whatsAppCloudApi = new WhatsAppCloudApiService();
 
         // GET — muestra el formulario con datos de prueba pre-cargados
         public ActionResult Index()
         {
             // Both actions repeat the configuration and plan checks, so a POST cannot skip them by
             // going straight to the form.
-            if (!_service.IsConfigured(EmpresaIdActual))
+            if (!_whatsAppCloudApi.IsConfigured(EmpresaIdActual))
             {
                 TempData["Error"] = "La empresa actual todavía no tiene WhatsApp Cloud API configurado.";
                 return RedirectToAction("Index", "Home");
@@ -33,15 +33,15 @@ namespace CRM.Talvino.Web.Controllers
 
             // No active user with this name yields 0, which is still passed to the plan check.
             var usuarioId = _db.Usuarios.Where(u => u.UserName == User.Identity.Name && u.Activo).Select(u => u.UsuarioId).FirstOrDefault();
-            var permitido = new SaaSLimiteService(_db).PuedeUsarWhatsApp(EmpresaIdActual, usuarioId);
-            if (!permitido.Permitido)
+            var validacionSaaS = new SaaSLimiteService(_db).PuedeUsarWhatsApp(EmpresaIdActual, usuarioId);
+            if (!validacionSaaS.Permitido)
             {
-                TempData["Error"] = permitido.Mensaje;
+                TempData["Error"] = validacionSaaS.Mensaje;
                 return RedirectToAction("Index", "Home");
             }
 
             // Always true here, since the check above already redirected unconfigured companies.
-            ViewBag.ApiConfigured = _service.IsConfigured(EmpresaIdActual);
+            ViewBag.ApiConfigured = _whatsAppCloudApi.IsConfigured(EmpresaIdActual);
             return View(new WhatsAppTestViewModel
             {
                 To = "595000000000",
@@ -54,21 +54,21 @@ namespace CRM.Talvino.Web.Controllers
         [ValidateAntiForgeryToken]
         public async Task<ActionResult> Index(WhatsAppTestViewModel model)
         {
-            if (!_service.IsConfigured(EmpresaIdActual))
+            if (!_whatsAppCloudApi.IsConfigured(EmpresaIdActual))
             {
                 TempData["Error"] = "La empresa actual todavía no tiene WhatsApp Cloud API configurado.";
                 return RedirectToAction("Index", "Home");
             }
 
             var usuarioId = _db.Usuarios.Where(u => u.UserName == User.Identity.Name && u.Activo).Select(u => u.UsuarioId).FirstOrDefault();
-            var permitido = new SaaSLimiteService(_db).PuedeUsarWhatsApp(EmpresaIdActual, usuarioId);
-            if (!permitido.Permitido)
+            var validacionSaaS = new SaaSLimiteService(_db).PuedeUsarWhatsApp(EmpresaIdActual, usuarioId);
+            if (!validacionSaaS.Permitido)
             {
-                TempData["Error"] = permitido.Mensaje;
+                TempData["Error"] = validacionSaaS.Mensaje;
                 return RedirectToAction("Index", "Home");
             }
 
-            ViewBag.ApiConfigured = _service.IsConfigured(EmpresaIdActual);
+            ViewBag.ApiConfigured = _whatsAppCloudApi.IsConfigured(EmpresaIdActual);
 
             // Validation runs only after the tenant and plan checks, so a blocked company never
             // gets the form back.
@@ -81,7 +81,7 @@ namespace CRM.Talvino.Web.Controllers
             {
                 // The message is sent with the current company's account, not one chosen by the
                 // form.
-                model.MetaResponse = await _service.SendTextMessageAsync(
+                model.MetaResponse = await _whatsAppCloudApi.SendTextMessageAsync(
                     EmpresaIdActual, model.To, model.Message);
                 model.ResponseReceived = true;
             }

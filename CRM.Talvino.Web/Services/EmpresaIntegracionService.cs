@@ -249,7 +249,7 @@ namespace CRM.Talvino.Web.Services
                 // even if a legacy configuration exists.
                 if (!empresa.IAEnabled && !Booleano(ObtenerValor(integracion, "PlanOverride"), false))
                     return null;
-                var modelo = integracion.TipoIntegracion == Gemini ? Gemini : OpenAI;
+                var proveedor = integracion.TipoIntegracion == Gemini ? Gemini : OpenAI;
                 int cuota, timeout;
                 // A failed parse leaves 0, which maps to the defaults below: quota 100 when not
                 // positive, timeout 30 when under 5 seconds (so "3" becomes 30).
@@ -264,10 +264,10 @@ namespace CRM.Talvino.Web.Services
                         EmpresaId = empresaId,
                         Habilitado = true,
                         Modo = "Asistido",
-                        Proveedor = modelo,
-                        Modelo = PrimerValor(ObtenerValor(integracion, "Modelo"), CatalogoProveedoresIA.ModeloPredeterminado(modelo)),
+                        Proveedor = proveedor,
+                        Modelo = PrimerValor(ObtenerValor(integracion, "Modelo"), CatalogoProveedoresIA.ModeloPredeterminado(proveedor)),
                         EndpointApi = ObtenerValor(integracion, "BaseUrl"),
-                        TipoAutenticacion = CatalogoProveedoresIA.AutenticacionPredeterminada(modelo),
+                        TipoAutenticacion = CatalogoProveedoresIA.AutenticacionPredeterminada(proveedor),
                         MaxSolicitudesDiarias = cuota > 0 ? cuota : 100,
                         TimeoutSegundos = timeout >= 5 ? timeout : 30
                     }
