@@ -546,11 +546,11 @@ namespace CRM.Talvino.Web.Controllers
                 modeloServidor.EnvioExitoso = true;
             }
             catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException ||
-                ex is System.Net.Http.HttpRequestException || ex is System.Threading.Tasks.TaskCanceledException)
+                ex is System.Net.Http.HttpRequestException || ex is TaskCanceledException)
             {
                 // A TaskCanceledException is reported as a timeout. Other handled exceptions show
                 // their own message.
-                ModelState.AddModelError(string.Empty, ex is System.Threading.Tasks.TaskCanceledException
+                ModelState.AddModelError(string.Empty, ex is TaskCanceledException
                     ? "La solicitud a Meta superó el tiempo máximo de espera."
                     : ex.Message);
             }

@@ -3,6 +3,7 @@ using CRM.Talvino.Web.Services;
 using CRM.Talvino.Web.Security;
 using System;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web.Mvc;
@@ -30,7 +31,7 @@ namespace CRM.Talvino.Web.Controllers
         {
             // When the receiver is disabled it answers 404 to both the check and the events.
             if (!_configuracion.Enabled)
-                return new HttpStatusCodeResult(System.Net.HttpStatusCode.NotFound);
+                return new HttpStatusCodeResult(HttpStatusCode.NotFound);
 
             var mode = Request.QueryString["hub.mode"];
             var verifyToken = Request.QueryString["hub.verify_token"];
@@ -39,7 +40,7 @@ namespace CRM.Talvino.Web.Controllers
             // The challenge is echoed back only when mode and token match; an empty challenge is
             // refused like a bad token.
             if (!_configuracion.VerificarSuscripcion(mode, verifyToken) || string.IsNullOrWhiteSpace(challenge))
-                return new HttpStatusCodeResult(System.Net.HttpStatusCode.Forbidden);
+                return new HttpStatusCodeResult(HttpStatusCode.Forbidden);
 
             return Content(challenge, "text/plain", Encoding.UTF8);
         }
@@ -52,7 +53,7 @@ namespace CRM.Talvino.Web.Controllers
         public ActionResult Recibir()
         {
             if (!_configuracion.Enabled)
-                return new HttpStatusCodeResult(System.Net.HttpStatusCode.NotFound);
+                return new HttpStatusCodeResult(HttpStatusCode.NotFound);
 
             byte[] rawPayload;
             using (var buffer = new MemoryStream())
@@ -69,10 +70,10 @@ namespace CRM.Talvino.Web.Controllers
             // the empty-body rejection.
             var json = Encoding.UTF8.GetString(rawPayload);
             if (string.IsNullOrWhiteSpace(json))
-                return new HttpStatusCodeResult(System.Net.HttpStatusCode.BadRequest);
+                return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
 
             if (!_configuracion.VerificarFirma(rawPayload, json, Request.Headers["X-Hub-Signature-256"]))
-                return new HttpStatusCodeResult(System.Net.HttpStatusCode.Forbidden);
+                return new HttpStatusCodeResult(HttpStatusCode.Forbidden);
 
             // The signature is verified before waiting on the lock, so rejected requests never
             // queue.
@@ -90,7 +91,7 @@ namespace CRM.Talvino.Web.Controllers
                     {
                         // A malformed payload is logged and answered with 400.
                         service.RegistrarPayloadInvalido(json, ex.Message);
-                        return new HttpStatusCodeResult(System.Net.HttpStatusCode.BadRequest);
+                        return new HttpStatusCodeResult(HttpStatusCode.BadRequest);
                     }
                     catch (Exception ex)
                     {
@@ -102,7 +103,7 @@ namespace CRM.Talvino.Web.Controllers
                         }
                         catch
                         {
-                            return new HttpStatusCodeResult(System.Net.HttpStatusCode.InternalServerError);
+                            return new HttpStatusCodeResult(HttpStatusCode.InternalServerError);
                         }
                     }
                 }

@@ -4,6 +4,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Text.RegularExpressions;
 using CRM.Talvino.Core.Models;
+using CRM.Talvino.Infrastructure;
 
 namespace CRM.Talvino.Web.Services
 {
@@ -108,7 +109,7 @@ namespace CRM.Talvino.Web.Services
         /// </summary>
         private static ValoresEmpresaPlantilla CargarEmpresa(int empresaId)
         {
-            using (var db = new CRM.Talvino.Infrastructure.CrmDbContext())
+            using (var db = new CrmDbContext())
             {
                 var empresa = db.Empresas
                     .FirstOrDefault(e => e.EmpresaId == empresaId);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 
@@ -40,7 +41,7 @@ namespace CRM.Talvino.Web.Services
             };
         }
 
-        protected override void ConfigurarCliente(System.Net.Http.HttpClient cliente) {
+        protected override void ConfigurarCliente(HttpClient cliente) {
             if (string.Equals(_tipoAutenticacion, "Bearer", StringComparison.OrdinalIgnoreCase)) {
                 cliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", ApiKey);
             } else if (string.Equals(_tipoAutenticacion, "Encabezado", StringComparison.OrdinalIgnoreCase)) {

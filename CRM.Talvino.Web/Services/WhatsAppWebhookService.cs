@@ -165,11 +165,11 @@ namespace CRM.Talvino.Web.Services
             // is used, principal first. EsPrincipal sorts descending, so true comes before false.
             var usuario = _db.UsuariosEmpresas.Where(ue => ue.EmpresaId == empresaId && ue.Activo && ue.Usuario.Activo && ue.Usuario.UserName == UsuarioSistema).Select(ue => ue.Usuario).FirstOrDefault()
                 ?? _db.UsuariosEmpresas.Where(ue => ue.EmpresaId == empresaId && ue.Activo && ue.Usuario.Activo).OrderByDescending(ue => ue.EsPrincipal).Select(ue => ue.Usuario).FirstOrDefault();
-            if (usuario == null) throw new System.InvalidOperationException("No existe el usuario técnico para registrar el webhook.");
+            if (usuario == null) throw new InvalidOperationException("No existe el usuario técnico para registrar el webhook.");
 
             int? tipoId = _db.TiposActividad.Where(t => t.Activo && t.Nombre == "WhatsApp recibido").Select(t => (int?)t.TipoActividadId).FirstOrDefault();
             if (!tipoId.HasValue) tipoId = _db.TiposActividad.Where(t => t.Activo && t.Nombre == "Respuesta recibida").Select(t => (int?)t.TipoActividadId).FirstOrDefault();
-            if (!tipoId.HasValue) throw new System.InvalidOperationException("No existe el tipo de actividad WhatsApp recibido.");
+            if (!tipoId.HasValue) throw new InvalidOperationException("No existe el tipo de actividad WhatsApp recibido.");
 
             // Local time is used because FechaActividad and lead dates are stored in local time,
             // not UTC.

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using System.Web.Mvc;
 
 namespace CRM.Talvino.Web.ViewModels
 {
@@ -48,13 +47,9 @@ namespace CRM.Talvino.Web.ViewModels
         [Display(Name = "Contraseña temporal")]
         public string Password { get; set; }
 
-        /// <summary>
-        /// Fully qualified because System.Web.Mvc also defines a CompareAttribute, and both
-        /// namespaces are imported.
-        /// </summary>
         [Required]
         [DataType(DataType.Password)]
-        [System.ComponentModel.DataAnnotations.Compare("Password", ErrorMessage = "Las contraseñas no coinciden.")]
+        [Compare("Password", ErrorMessage = "Las contraseñas no coinciden.")]
         [Display(Name = "Confirmar contraseña")]
         public string ConfirmarPassword { get; set; }
 

@@ -138,7 +138,7 @@ namespace CRM.Talvino.Web.ViewModels
     {
         public EmpresaEditarViewModel Empresa { get; set; }
         public CRM.Talvino.Web.Services.SaaSResumenConsumo ResumenConsumo { get; set; }
-        public System.Collections.Generic.IList<EmpresaUsuarioViewModel> Usuarios { get; set; }
+        public IList<EmpresaUsuarioViewModel> Usuarios { get; set; }
         public bool EsSuperAdministrador { get; set; }
         public bool PuedeEditarUsuarios { get; set; }
         public bool PuedeEditarRoles { get; set; }
