@@ -139,7 +139,7 @@ namespace CRM.Talvino.Web.Controllers
                 QuitarPrincipalActual(actual.LeadId, actual.ContactoId);
             }
 
-            // Only the editable fields are copied onto the tracked actual. EmpresaId, LeadId,
+            // Only the editable fields are copied onto the tracked entity. EmpresaId, LeadId,
             // Activo and FechaCreacion keep their stored values.
             actual.Nombre = contacto.Nombre;
             actual.Cargo = contacto.Cargo;
